@@ -19,8 +19,8 @@ namespace IssuesProvider
         /// <param name="message">Error message</param>
         /// <param name="severity">Error type/severity</param>
         /// <param name="userVisible">If true, log will appear in visible log panels</param>
-        /// <param name="ex">Related exception if any</param>
-        void LogMessage(string message, LogSeverity severity = LogSeverity.Info, bool userVisible = false, Exception ex = null);
+        /// <param name="exp">Related exception if any</param>
+        void LogMessage(string message, LogSeverity severity = LogSeverity.Info, bool userVisible = false, Exception exp = null);
 
         /// <summary>
         /// Display message box to user.

@@ -41,7 +41,7 @@ namespace IssuesProvider.IrsModel
 
                     try
                     {
-                        List<Instance> rawFormInstances = IrsClient.GetApprovedFormsDefinitionsForProject(this).Instances;
+                        List<Instance> rawFormInstances = IrsClient.GetApprovedFormsDefinitionsForProject(this).Instances.instances;
                         List<FormDefinition> formDefs = rawFormInstances.Select((i) => i.FormDefinition).ToList<FormDefinition>();
 
                         foreach (var item in formDefs)
@@ -158,7 +158,7 @@ namespace IssuesProvider.IrsModel
                         {
                             try
                             {
-                                ((IMessageProvider)ProviderUtils._sessionProvider).LogMessage(string.Format(LocalizedStrings.FailedToLoadIssuesForCategory_, task.Key.DisplayName), LogSeverity.Error, true);
+                                ((IMessageProvider)ProviderUtils._sessionProvider).LogMessage(string.Format(LocalizedStrings.FailedToLoadIssuesForCategory_, task.Key.DisplayName, task.Value.Result.StatusCode), LogSeverity.Error, true);
                             }
                             catch
                             { }
@@ -222,7 +222,7 @@ namespace IssuesProvider.IrsModel
                         {
                             try
                             {
-                                ((IMessageProvider)ProviderUtils._sessionProvider).LogMessage(string.Format(LocalizedStrings.FailedToLoadIssuesForCategory_, task.Key.DisplayName), LogSeverity.Error, true);
+                                ((IMessageProvider)ProviderUtils._sessionProvider).LogMessage(string.Format(LocalizedStrings.FailedToLoadIssuesForCategory_, task.Key.DisplayName, task.Value.Result.StatusCode), LogSeverity.Error, true);
                             }
                             catch 
                             { }
@@ -256,7 +256,7 @@ namespace IssuesProvider.IrsModel
         {
             _getUsers = Task.Factory.StartNew(() =>
             {
-                List<Instance> rawUserInstances = IrsClient.GetUsersByProject(this).Instances;
+                List<Instance> rawUserInstances = IrsClient.GetUsersByProject(this).Instances.instances;
                 List<ProjectMember> projectMembers = rawUserInstances.Select((i) => i.ProjectMember).ToList<ProjectMember>();
                 return projectMembers;
             });

@@ -6,7 +6,6 @@ using System.Net;
 using System.Web;
 using System.Web.Script.Serialization;
 using System.Windows;
-using IssuesProvider.HttpClientHelpers;
 using static IssuesProvider.ProviderUtils;
 
 namespace IssuesProvider.IrsModel
