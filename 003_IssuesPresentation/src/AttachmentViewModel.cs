@@ -3,7 +3,7 @@ using System.Windows;
 using System.Windows.Media.Imaging;
 using IssuesPresentation.Utils;
 using IssuesProvider;
-using IssuesProvider.IrsClient;
+using static IssuesProvider.IrsClient;
 using IssuesProvider.IrsModel;
 using PropertyChangedEventHandler=System.ComponentModel.PropertyChangedEventHandler;
 

@@ -9,7 +9,7 @@ using IssuesPresentation.Controls;
 using IssuesPresentation.FormRender;
 using IssuesPresentation.Utils;
 using IssuesProvider;
-using IssuesProvider.IrsClient;
+using static IssuesProvider.IrsClient;
 using IssuesProvider.IrsModel;
 
 namespace IssuesPresentation
@@ -680,7 +680,7 @@ namespace IssuesPresentation
             {
                 var vm = new CommentDlgVM
                 {
-                    AllowEmptyComment = stTrans.Note == TransitionNotesEnum.Mandatory,
+                    AllowEmptyComment = stTrans.Note != TransitionNotesEnum.Required,
                     BtnOkText = LocalizedStrings.OK,
                     BtnCancelText = LocalizedStrings.Cancel,
                     WndTitle = LocalizedStrings.IssueFormVm_AddComment,

@@ -9,7 +9,7 @@ using System.Windows.Media.Media3D;
 using System.Windows.Shapes;
 using IssuesPresentation.Utils;
 using IssuesProvider;
-using IssuesProvider.IrsClient;
+using static IssuesProvider.IrsClient;
 
 namespace IssuesPresentation
 {

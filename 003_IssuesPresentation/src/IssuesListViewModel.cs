@@ -11,7 +11,7 @@ using IssuesPresentation.Controls;
 using IssuesPresentation.FormRender;
 using IssuesPresentation.Utils;
 using IssuesProvider;
-using IssuesProvider.IrsClient;
+using static IssuesProvider.IrsClient;
 using IssuesProvider.IrsModel;
 
 namespace IssuesPresentation

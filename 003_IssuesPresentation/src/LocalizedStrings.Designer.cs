@@ -554,7 +554,7 @@ namespace IssuesPresentation {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to All Files|*.*.
+        ///   Looks up a localized string similar to All Files.
         /// </summary>
         public static string IssueFormVm_AddAttachmentCmdExecute_All_Files {
             get {

@@ -1,6 +1,6 @@
 using IssuesPresentation.Utils;
 using System.Windows;
-using IssuesProvider.IrsClient;
+using static IssuesProvider.IrsClient;
 using System.ComponentModel;
 
 namespace IssuesPresentation.Controls

@@ -1,7 +1,7 @@
 using IssuesPresentation.Utils;
 using System.Windows;
 using System.IO;
-using IssuesProvider.IrsClient;
+using static IssuesProvider.IrsClient;
 
 namespace IssuesPresentation.Controls
 {

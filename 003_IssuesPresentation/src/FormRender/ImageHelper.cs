@@ -6,7 +6,7 @@ using System.Windows.Media.Imaging;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Drawing.Drawing2D;
-using IssuesProvider.IrsClient;
+using static IssuesProvider.IrsClient;
 using IssuesPresentation.Controls;
 
 namespace IssuesPresentation.FormRender

@@ -14,7 +14,7 @@ using System.Xml;
 using IssuesPresentation.Controls;
 using IssuesPresentation.Utils;
 using IssuesProvider;
-using IssuesProvider.IrsClient;
+using static IssuesProvider.IrsClient;
 using IssuesProvider.IrsModel;
 using MessageBox = System.Windows.MessageBox;
 using static IssuesPresentation.Utils.PropertySupport;

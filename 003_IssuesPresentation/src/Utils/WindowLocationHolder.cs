@@ -2,7 +2,7 @@ using System;
 using System.Globalization;
 using System.Windows;
 using IssuesProvider;
-using IssuesProvider.IrsClient;
+using static IssuesProvider.IrsClient;
 using IssuesPresentation.Properties;
 
 namespace IssuesPresentation.Utils

@@ -1,0 +1,14 @@
+using System.Collections.Generic;
+
+namespace IssuesPresentation
+{
+    /// <summary>
+    /// Lets the user select files
+    /// </summary>
+    public interface ISelectFileProvider
+    {
+        string SelectFile(string dialogTitle, string fileTypeName, List<string> allowedExtenstions);
+
+        List<string> SelectFiles(string dialogTitle, string fileTypeName, List<string> allowedExtenstions);
+    }
+}
