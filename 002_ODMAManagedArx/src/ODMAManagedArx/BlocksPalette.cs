@@ -13,6 +13,7 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.Windows.BlockStream;
 
 using ODMAManagedArx.MgdUtils;
+using IssuesPresentation.Utils;
 
 using Autodesk.Windows;
 

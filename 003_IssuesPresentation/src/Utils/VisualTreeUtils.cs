@@ -49,6 +49,20 @@ namespace IssuesPresentation.Utils
             return null;
         }
 
+        /// <summary>
+        /// The first descendant of type T with the given name
+        /// </summary>
+        public static T GetControlChild<T>(this DependencyObject parent, string name) where T : FrameworkElement
+        {
+            if (parent == null) return null;
 
+            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(parent); i++)
+            {
+                var child = VisualTreeHelper.GetChild(parent, i);
+                var result = child is T element && element.Name == name ? element : GetControlChild<T>(child, name);
+                if (result != null) return result;
+            }
+            return null;
+        }
     }
 }
