@@ -230,6 +230,15 @@ namespace IssuesPresentation {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Cannot switch to the layout of the issue..
+        /// </summary>
+        public static string CannotSwitchLayoutError {
+            get {
+                return ResourceManager.GetString("CannotSwitchLayoutError", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Capture the screen....
         /// </summary>
         public static string CaptureScreen {
@@ -379,6 +388,33 @@ namespace IssuesPresentation {
         public static string Details_btn {
             get {
                 return ResourceManager.GetString("Details_btn", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The DMS location of the drawing {0} is not defined in the issue..
+        /// </summary>
+        public static string DocumentLocationNotDefinedError {
+            get {
+                return ResourceManager.GetString("DocumentLocationNotDefinedError", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The drawing {0} was not found in the DMS..
+        /// </summary>
+        public static string DocumentNotFoundError {
+            get {
+                return ResourceManager.GetString("DocumentNotFoundError", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The drawing {0} is not open. Open it to locate the issue..
+        /// </summary>
+        public static string DocumentNotOpenError {
+            get {
+                return ResourceManager.GetString("DocumentNotOpenError", resourceCulture);
             }
         }
         
@@ -821,6 +857,15 @@ namespace IssuesPresentation {
         public static string MenuItem_Header {
             get {
                 return ResourceManager.GetString("MenuItem_Header", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The layout of the issue was not found in the drawing..
+        /// </summary>
+        public static string MissingLayoutError {
+            get {
+                return ResourceManager.GetString("MissingLayoutError", resourceCulture);
             }
         }
         

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using IssuesProvider.IrsModel;
-using IssuesProvider.Models;
+using LocalizedStrings = IssuesPresentation.LocalizedStrings;
 using ODMAManagedArx;
 using System.Windows;
 using System.IO;

@@ -1,0 +1,48 @@
+using IssuesPresentation;
+using IssuesPresentation.Utils;
+using IssuesProvider.IrsModel;
+using CoreApplication = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+
+namespace IssuesResolution
+{
+    /// <summary>
+    /// Joins the issues panel's commands to the drawing: locating an issue zooms to its entities,
+    /// a new issue takes the drawing selection as its indicator.
+    /// </summary>
+    internal class DrawingCommandObserver : ICommandObserver
+    {
+        public bool WillStart(ObservableCommand command, object parameter)
+        {
+            if (command.CmdId == CommandIds.LocateInApplication)
+            {
+                var issue = ((parameter ?? command.Paramater) as IssueViewModel)?.Issue;
+                var indicator = issue?.GetIndicator();
+                if (indicator is ACADIssueIndicator)
+                    issue.ZoomEntitiesByACADIndicator();
+                else if (indicator is ModelIssueIndicator)
+                    issue.ZoomEntitiesByModelIndicator();
+            }
+            return true;
+        }
+
+        public void Ended(ObservableCommand command, object parameter)
+        {
+        }
+
+        public bool? CanExecute(ObservableCommand command, object parameter)
+        {
+            return null;
+        }
+
+        public bool InitialiseParameter(ObservableCommand command, object parameter)
+        {
+            var document = CoreApplication.DocumentManager.MdiActiveDocument;
+            if (command.CmdId == CommandIds.CreateIssue && parameter is Issue issue && document != null)
+            {
+                var cube = issue.Cube;
+                issue.SetIndicator(document.GetSelectionAsIndicator(ref cube));
+            }
+            return true;
+        }
+    }
+}
