@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Collections.ObjectModel;
 using WDResources = CivilDataShortcut.Presentation.Properties.LocalizedStrings;
 
 namespace CivilDataShortcut.Presentation.DsResolve
@@ -70,73 +69,4 @@ namespace CivilDataShortcut.Presentation.DsResolve
             VM.SetCreateAll();
         }
     }
-
-    /// <summary>
-    /// Holds all the rows. IsCancelImport separates an explicit Cancel from other ways of closing.
-    /// </summary>
-    public class DsResolveVm: PropertyObservable
-    {
-        #region internal objects
-
-        public Window Wnd { get; set; }
-
-        public ObservableCollection<DsResolveItemVm> Items { get; }
-
-        public bool IsCancelImport { get; set; }
-        #endregion
-
-
-
-
-
-
-        #region wpf
-
-        // command objects for button and context menu
-        public ObservableCommand CreateAll { get; set; }
-
-        #endregion
-
-        #region backstores
-
-
-
-        #endregion
-
-        #region constructor
-        public DsResolveVm()
-        {
-            CreateAll = new ObservableCommand(prm => true, ActCreateAll);
-
-            // Set display objects
-            Items = new ObservableCollection<DsResolveItemVm>();
-            IsCancelImport = false;
-
-        }
-
-        #endregion
-
-        #region methods
-        private void ActCreateAll(object prm)
-        {
-            // execute set create all
-            SetCreateAll();
-
-        }
-
-        public void SetCreateAll()
-        {
-            // called from buttons
-            foreach (var item in Items)
-            {
-                // Setting each flag to true also revalidates that row silently.
-                item.IsCreateNew = true;
-            }
-        }
-
-
-        #endregion
-
-    }
-
 }

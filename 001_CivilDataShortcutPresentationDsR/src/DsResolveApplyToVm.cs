@@ -1,11 +1,9 @@
-using CivilDataShortcut.Model;
 using System;
 using System.Collections.Generic;
 using System.Linq.Expressions;
-using CivilDataShortcut.Repository;
-using CivilDataShortcut.Foundation.Dirs;
-using CivilDataShortcut.Foundation.CleanUp;
 using System.Linq;
+using CivilDataShortcut.Presentation.Properties;
+using PropertySupport = IssuesPresentation.Utils.PropertySupport;
 
 namespace CivilDataShortcut.Presentation.DsResolve {
     public class DsResolveApplyToVm : PropertyObservable {

@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Windows;
 using CivilDataShortcut.Presentation.DsResolve;
+using CivilDataShortcut.Domain.DataShortcut.FileOps;
+using PropertySupport = IssuesPresentation.Utils.PropertySupport;
 using WDResources = CivilDataShortcut.Presentation.Properties.LocalizedStrings;
 using WDManager = CivilDataShortcut.Helpers.WDManager;
 

@@ -2,9 +2,7 @@ using System;
 using System.Linq;
 using System.Windows;
 using CivilDataShortcut.Domain.DataShortcut.FileOps;
-using CivilDataShortcut.Foundation.Logging;
-using CivilDataShortcut.Foundation.SystemMigration;
-using CivilDataShortcut.Presentation.Substitution;
+using CivilDataShortcut.Presentation.Properties;
 using System.IO;
 using System.Collections.Generic;
 using System.Windows.Forms;
@@ -27,10 +25,15 @@ namespace CivilDataShortcut.Presentation.DsResolve {
 
         public List<DsResolveItemVm> Items { get; private set; }
 
+        // command objects for button and context menu
+        public ObservableCommand CreateAll { get; set; }
+
         #endregion
 
         public DsResolveVm(DataShortcutProject dsp, List<DsResolveItemVm> items, DsResolve dlg, Func<Window, DsResolveItemVm, bool> rebrowseToNew,
             Func<Window, DsResolveItemVm, bool> rebrowseToExisting) {
+
+            CreateAll = new ObservableCommand(prm => true, ActCreateAll);
 
             Wnd = dlg;
             WndTitle = LocalizedStrings.DsResolve_ResolveDataShortcuts;
@@ -50,6 +53,13 @@ namespace CivilDataShortcut.Presentation.DsResolve {
         }
 
         #region Private methods
+
+        private void ActCreateAll(object prm)
+        {
+            // execute set create all
+            SetCreateAll();
+
+        }
 
         private bool BrowseToSource(Window wnd, DsResolveItemVm iVm) {
             var dlg = new OpenFileDialog();

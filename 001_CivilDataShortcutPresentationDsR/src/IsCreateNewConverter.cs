@@ -1,5 +1,6 @@
 using System;
 using System.Windows.Data;
+using CivilDataShortcut.Presentation.Properties;
 
 namespace CivilDataShortcut.Presentation.DsResolve {
     public class IsCreateNewConverter : IValueConverter {

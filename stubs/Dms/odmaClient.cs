@@ -101,11 +101,18 @@ namespace ODMAManagedArx
 
         internal static string GetDocumentPath(string odmaId)
         {
+            var path = PathOfId(odmaId);
+            return path != null && File.Exists(path) ? path : null;
+        }
+
+        /// <summary>The full path an id names inside the repository, whether it exists or not</summary>
+        internal static string PathOfId(string odmaId)
+        {
             var repository = Repository;
             if (repository == null || odmaId == null || !odmaId.StartsWith(OdmaPrefix, StringComparison.OrdinalIgnoreCase))
                 return null;
-            var path = Path.Combine(repository, odmaId.Substring(OdmaPrefix.Length));
-            return GetOdmaId(path) == null ? null : Path.GetFullPath(path);
+            var path = Path.GetFullPath(Path.Combine(repository, odmaId.Substring(OdmaPrefix.Length)));
+            return path.StartsWith(repository.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) ? path : null;
         }
 
         private static int SetText(StringBuilder target, string text, int size)
