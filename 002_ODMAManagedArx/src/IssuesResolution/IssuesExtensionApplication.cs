@@ -40,14 +40,10 @@ namespace IssuesResolution
             if (answer.Status != PromptStatus.OK || string.IsNullOrWhiteSpace(answer.StringResult))
                 return;
 
-            var panel = new IssuesListCtrl
-            {
-                IssuesListViewModel = new IssuesListViewModel
-                {
-                    Project = new IrsProject(answer.StringResult.Trim()),
-                    ImageProvider = new DrawingImageProvider()
-                }
-            };
+            // The panel takes the view model first: loading the project runs its spinner and grid.
+            var issues = new IssuesListViewModel { ImageProvider = new DrawingImageProvider() };
+            var panel = new IssuesListCtrl { IssuesListViewModel = issues };
+            issues.Project = new IrsProject(answer.StringResult.Trim());
             _palette = new PaletteSet("Issues");
             _palette.AddVisual("Issues", panel);
             _palette.Visible = true;
