@@ -8,6 +8,9 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 
 namespace CivilDataShortcut.Presentation.DsResolve {
+    /// <summary>
+    /// Holds all the rows. IsCancelImport separates an explicit Cancel from other ways of closing.
+    /// </summary>
     public class DsResolveVm : PropertyObservable {
 
         #region Fields
