@@ -169,6 +169,26 @@ namespace Tests.IssuesProvider
         }
 
         [Fact]
+        public void AssignedUsersTakeOnlyListValues()
+        {
+            var issue = MakeIssue(new Dictionary<string, object>());
+            Assert.False(issue.ValidatePropValueType("_assignedusers", "Ann"));
+            Assert.True(issue.ValidatePropValueType("_AssignedUsers", new ArrayList { "Ann" }));
+            Assert.True(issue.ValidatePropValueType("_AssignedUsers", new[] { "Ann" }));
+            Assert.True(issue.ValidatePropValueType("Priority", "High"));
+        }
+
+        [Fact]
+        public void IssueClassesAreEqualByClassNameAndClassification()
+        {
+            var site = new IssueClass { ClassName = "CivilIssue", Classification = "Site", DisplayName = "Site" };
+            var categories = new Dictionary<IssueClass, int> { [site] = 1 };
+            Assert.True(categories.ContainsKey(new IssueClass { ClassName = "CivilIssue", Classification = "Site", DisplayName = "Site" }));
+            Assert.False(site.Equals(new IssueClass { ClassName = "CivilIssue", Classification = "Office", DisplayName = "Site" }));
+            Assert.False(site.Equals(new IssueClass { ClassName = "Other", Classification = "Site", DisplayName = "Site" }));
+        }
+
+        [Fact]
         public void BoundingBoxPointsAreNotSetUntilWrittenAndRoundTrip()
         {
             var issue = MakeIssue(new Dictionary<string, object>());
