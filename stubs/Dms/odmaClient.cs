@@ -89,11 +89,10 @@ namespace ODMAManagedArx
 
         internal static string GetOdmaId(string localPath)
         {
-            var repository = Repository;
-            if (repository == null || string.IsNullOrEmpty(localPath))
+            var root = RepositoryRoot;
+            if (root == null || string.IsNullOrEmpty(localPath))
                 return null;
             var fullPath = Path.GetFullPath(localPath);
-            var root = repository.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             if (!fullPath.StartsWith(root, StringComparison.OrdinalIgnoreCase) || !File.Exists(fullPath))
                 return null;
             return OdmaPrefix + fullPath.Substring(root.Length);
@@ -108,11 +107,21 @@ namespace ODMAManagedArx
         /// <summary>The full path an id names inside the repository, whether it exists or not</summary>
         internal static string PathOfId(string odmaId)
         {
-            var repository = Repository;
-            if (repository == null || odmaId == null || !odmaId.StartsWith(OdmaPrefix, StringComparison.OrdinalIgnoreCase))
+            var root = RepositoryRoot;
+            if (root == null || odmaId == null || !odmaId.StartsWith(OdmaPrefix, StringComparison.OrdinalIgnoreCase))
                 return null;
-            var path = Path.GetFullPath(Path.Combine(repository, odmaId.Substring(OdmaPrefix.Length)));
-            return path.StartsWith(repository.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) ? path : null;
+            var path = Path.GetFullPath(Path.Combine(root, odmaId.Substring(OdmaPrefix.Length)));
+            return path.StartsWith(root, StringComparison.OrdinalIgnoreCase) ? path : null;
+        }
+
+        /// <summary>The repository folder ending in a separator, or null when no repository is set</summary>
+        private static string RepositoryRoot
+        {
+            get
+            {
+                var repository = Repository;
+                return repository == null ? null : repository.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            }
         }
 
         private static int SetText(StringBuilder target, string text, int size)
