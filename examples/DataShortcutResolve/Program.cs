@@ -1,10 +1,12 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Windows;
 using CivilDataShortcut.Domain.DataShortcut.FileOps;
 using CivilDataShortcut.Presentation.DsResolve;
 using Microsoft.Win32;
+using ODMAManagedArx;
 
 namespace DataShortcutResolve
 {
@@ -48,6 +50,7 @@ namespace DataShortcutResolve
             var dlg = new SaveFileDialog { Title = "Create the new drawing", InitialDirectory = project.Folder, FileName = item.OrigFileName, Filter = "Drawings (*.dwg)|*.dwg" };
             if (dlg.ShowDialog(owner) != true)
                 return false;
+            SetOdmaId(item, dlg.FileName);
             item.LocalPath = dlg.FileName;
             item.PathToNew = dlg.FileName;
             return true;
@@ -58,9 +61,20 @@ namespace DataShortcutResolve
             var dlg = new OpenFileDialog { Title = "Use an existing drawing", FileName = item.OrigFileName, Filter = "Drawings (*.dwg)|*.dwg" };
             if (dlg.ShowDialog(owner) != true)
                 return false;
+            SetOdmaId(item, dlg.FileName);
             item.LocalPath = dlg.FileName;
             item.PathToExisting = dlg.FileName;
             return true;
+        }
+
+        /// <summary>
+        /// A drawing of the DMS repository gives the row its id, as the import does, so that the row is
+        /// checked against the DMS. Set before the path, whose setter validates.
+        /// </summary>
+        private static void SetOdmaId(DsResolveItemVm item, string path)
+        {
+            var odmaId = new StringBuilder();
+            item.OdmaId = odmaClient.GetOdmaIdByLocalPath(path, odmaId) ? odmaId.ToString() : null;
         }
     }
 }
