@@ -381,8 +381,11 @@ namespace IssuesPresentation
             if (PageIdx > PagesCount)
                 PageIdx = PagesCount;
 
+            OnPropertyChanged(PropertySupport.ExtractPropertyName(() => HasPages));
             OnPropertyChanged(PropertySupport.ExtractPropertyName(() => PagesCount));
             OnPropertyChanged(PropertySupport.ExtractPropertyName(() => PageLabel));
+            IssuesPrevPageCmd.RaiseCanExecuteChanged();
+            IssuesNextPageCmd.RaiseCanExecuteChanged();
 
             foreach (var c in IssuesDataGrid.Columns)
             {
@@ -578,6 +581,8 @@ namespace IssuesPresentation
                     IsLoading = false;
                     ReloadCmd.RaiseCanExecuteChanged();
                     CreateIssueCmd.RaiseCanExecuteChanged();
+                    IssuesPrevPageCmd.RaiseCanExecuteChanged();
+                    IssuesNextPageCmd.RaiseCanExecuteChanged();
                 }));
 
             });
@@ -818,6 +823,8 @@ namespace IssuesPresentation
             DataGridCollection.CurrentPageIdx++;
             OnPropertyChanged(PropertySupport.ExtractPropertyName(() => PageIdx));
             OnPropertyChanged(PropertySupport.ExtractPropertyName(() => PageLabel));
+            IssuesPrevPageCmd.RaiseCanExecuteChanged();
+            IssuesNextPageCmd.RaiseCanExecuteChanged();
         }
 
         public bool IssuesPrevPageCmdCanExecute(object parameter)
@@ -831,6 +838,8 @@ namespace IssuesPresentation
             DataGridCollection.CurrentPageIdx--;
             OnPropertyChanged(PropertySupport.ExtractPropertyName(() => PageIdx));
             OnPropertyChanged(PropertySupport.ExtractPropertyName(() => PageLabel));
+            IssuesPrevPageCmd.RaiseCanExecuteChanged();
+            IssuesNextPageCmd.RaiseCanExecuteChanged();
         }
 
         private IDisposable GetCollectionRefresh()

@@ -16,6 +16,13 @@ namespace Tests.IssuesResolution
     [Collection("DMS")]
     public class IssueExtensionsTests
     {
+        /// <summary>An issue's row without the list, whose context menu needs the panel</summary>
+        class IssueRow : IssueViewModel
+        {
+            public IssueRow(Issue issue) : base(issue, null) { }
+            protected override void UpdateContextMenu() { }
+        }
+
         static Issue MakeIssue(Dictionary<string, object> props) =>
             new Issue(new Instance { className = "CivilIssue", schemaName = "DynamicSchema", properties = props }, null);
 
@@ -96,6 +103,11 @@ namespace Tests.IssuesResolution
                     var other = MakeIssue(new Dictionary<string, object>());
                     Assert.True(new DrawingCommandObserver().InitialiseParameter(new ObservableCommand(p => true, p => { }, null, CommandIds.Edit), other));
                     Assert.False(other.Instance.properties.ContainsKey("_ItemId"));
+
+                    var locate = new ObservableCommand(p => true, p => { }, null, CommandIds.LocateInApplication);
+                    Assert.True(new DrawingCommandObserver().CanExecute(locate, new IssueRow(issue)));
+                    Assert.False(new DrawingCommandObserver().CanExecute(locate, new IssueRow(other)));
+                    Assert.Null(new DrawingCommandObserver().CanExecute(create, new IssueRow(issue)));
                 }
                 finally
                 {

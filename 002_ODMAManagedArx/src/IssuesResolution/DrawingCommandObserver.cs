@@ -29,9 +29,16 @@ namespace IssuesResolution
         {
         }
 
+        /// <summary>
+        /// Locating answers whether the issue has a drawing or model indicator with element ids;
+        /// every other command is left to its own rule.
+        /// </summary>
         public bool? CanExecute(ObservableCommand command, object parameter)
         {
-            return null;
+            if (command.CmdId != CommandIds.LocateInApplication)
+                return null;
+            var indicator = ((parameter ?? command.Paramater) as IssueViewModel)?.Issue?.GetIndicator();
+            return (indicator is ACADIssueIndicator || indicator is ModelIssueIndicator) && indicator.ElementId.Count > 0;
         }
 
         public bool InitialiseParameter(ObservableCommand command, object parameter)

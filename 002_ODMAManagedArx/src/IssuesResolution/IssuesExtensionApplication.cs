@@ -19,6 +19,7 @@ namespace IssuesResolution
     public class IssuesExtensionApplication : IExtensionApplication
     {
         private static PaletteSet _palette;
+        private static IssuesListViewModel _issues;
 
         public void Initialize()
         {
@@ -40,12 +41,16 @@ namespace IssuesResolution
             if (answer.Status != PromptStatus.OK || string.IsNullOrWhiteSpace(answer.StringResult))
                 return;
 
-            // The panel takes the view model first: loading the project runs its spinner and grid.
-            var issues = new IssuesListViewModel { ImageProvider = new DrawingImageProvider() };
-            var panel = new IssuesListCtrl { IssuesListViewModel = issues };
-            issues.Project = new IrsProject(answer.StringResult.Trim());
-            _palette = new PaletteSet("Issues");
-            _palette.AddVisual("Issues", panel);
+            // One palette and panel serve every project. The panel takes the view model first:
+            // loading the project runs its spinner and grid.
+            if (_palette == null)
+            {
+                _issues = new IssuesListViewModel { ImageProvider = new DrawingImageProvider() };
+                var panel = new IssuesListCtrl { IssuesListViewModel = _issues };
+                _palette = new PaletteSet("Issues");
+                _palette.AddVisual("Issues", panel);
+            }
+            _issues.Project = new IrsProject(answer.StringResult.Trim());
             _palette.Visible = true;
         }
     }
