@@ -608,7 +608,7 @@ namespace IssuesPresentation {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Images |.
+        ///   Looks up a localized string similar to Images.
         /// </summary>
         public static string IssueFormVm_AddAttachmentCmdExecute_Images__ {
             get {

@@ -93,7 +93,8 @@ var FormRenderer = (function ($) {
             var binding = spec.Binding || bindings[spec.ElementId];
             var label = (spec.Label && spec.Label.Label && spec.Label.Label.DisplayLabel) || spec.DisplayLabel || binding;
             var control = spec.Control || {};
-            var input = editor(firstKey(control, "ListItems"), issue.properties[binding], listItems(control.ListItems, options));
+            // The application writes the status list's states (Type and ListItems) into the labeled control itself
+            var input = editor(spec.Type || firstKey(control, "ListItems"), issue.properties[binding], listItems(spec.ListItems || control.ListItems, options));
             input.on("change", function () { changed(issue, binding, input.read()); });
             return $("<div class='fr-field'/>")
                 .append($("<label/>").text(label).toggleClass("fr-required", spec.IsRequired === true))
@@ -102,21 +103,33 @@ var FormRenderer = (function ($) {
 
         function grid(spec) {
             var columns = spec.Columns || [];
+            var rows = [];
             var table = $("<table class='fr-grid'/>");
             var header = $("<tr/>").appendTo(table);
             $.each(columns, function (i, column) { header.append($("<th/>").text(column.DisplayLabel || column.Binding)); });
             header.append("<th/>");
 
+            // The issue holds its grid as a property: one dictionary per row, with the row's id
+            function issueInStep() {
+                changed(issue, spec.Binding, $.map(rows, function (row) { return $.extend({}, row.properties, { id: row.instanceId }); }));
+            }
+
             function addRow(row) {
+                rows.push(row);
                 var tr = $("<tr/>").appendTo(table);
                 $.each(columns, function (i, column) {
                     var input = editor(column.Type, row.properties[column.Binding], listItems(column.ListItems, options));
-                    input.on("change", function () { changed(row, column.Binding, input.read()); });
+                    input.on("change", function () {
+                        changed(row, column.Binding, input.read());
+                        issueInStep();
+                    });
                     tr.append($("<td/>").append(input));
                 });
                 $("<button type='button'>-</button>").on("click", function () {
                     bridge.gridRowDeleted({ id: row.instanceId });
+                    rows.splice($.inArray(row, rows), 1);
                     tr.remove();
+                    issueInStep();
                 }).appendTo($("<td/>").appendTo(tr));
             }
 
@@ -125,6 +138,7 @@ var FormRenderer = (function ($) {
                 var id = newId();
                 bridge.gridRowAdded({ id: id, "class": spec.Binding, schema: issue.schemaName });
                 addRow({ className: spec.Binding, schemaName: issue.schemaName, instanceId: id, properties: { id: id } });
+                issueInStep();
             });
             return $("<div class='fr-field'/>").append($("<label/>").text(spec.DisplayLabel || spec.Binding)).append(table).append(add);
         }
@@ -153,7 +167,9 @@ var FormRenderer = (function ($) {
                 .append(img.on("dblclick", function () {
                     if (img.attr("src")) bridge.command("photoDrop_zoom", { dataUrl: img.attr("src") }, false);
                 }))
-                .append(button("...", function () { bridge.command("photoDrop_upload", { binding: spec.Binding }, false, load); }))
+                .append(button("...", function () { bridge.command("photoDrop_upload", { binding: spec.Binding }, false, function (dataUrl) {
+                    if (dataUrl) img.attr("src", dataUrl);
+                }); }))
                 .append(button("X", function () { bridge.command("photoDrop_delete", { binding: spec.Binding }, false, load); }));
         }
 

@@ -330,6 +330,8 @@ namespace IssuesPresentation.FormRender
                 CreateCommands();
                 IssueClassName = value.Issue.Instance.className;
                 WebNavigate();
+                // The commands and what the form reads through the issue changed with it
+                OnPropertyChanged(string.Empty);
             }
         }
 
