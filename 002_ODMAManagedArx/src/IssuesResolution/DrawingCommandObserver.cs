@@ -15,7 +15,7 @@ namespace IssuesResolution
         {
             if (command.CmdId == CommandIds.LocateInApplication)
             {
-                var issue = ((parameter ?? command.Paramater) as IssueViewModel)?.Issue;
+                var issue = IssueOf(command, parameter);
                 var indicator = issue?.GetIndicator();
                 if (indicator is ACADIssueIndicator)
                     issue.ZoomEntitiesByACADIndicator();
@@ -23,6 +23,12 @@ namespace IssuesResolution
                     issue.ZoomEntitiesByModelIndicator();
             }
             return true;
+        }
+
+        /// <summary>The issue a command acts on: its parameter's, else the command's own</summary>
+        private static Issue IssueOf(ObservableCommand command, object parameter)
+        {
+            return ((parameter ?? command.Paramater) as IssueViewModel)?.Issue;
         }
 
         public void Ended(ObservableCommand command, object parameter)
@@ -37,7 +43,7 @@ namespace IssuesResolution
         {
             if (command.CmdId != CommandIds.LocateInApplication)
                 return null;
-            var indicator = ((parameter ?? command.Paramater) as IssueViewModel)?.Issue?.GetIndicator();
+            var indicator = IssueOf(command, parameter)?.GetIndicator();
             return (indicator is ACADIssueIndicator || indicator is ModelIssueIndicator) && indicator.ElementId.Count > 0;
         }
 
