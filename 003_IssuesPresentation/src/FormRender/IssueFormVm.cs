@@ -202,6 +202,7 @@ namespace IssuesPresentation.FormRender
             }
             if (!IssueViewModel.WorkflowTransit(stTrans))
                 return false;
+            PropertyEditors.ForEach(pe => pe.RevertValueFromSource());
             AuditTrailVm.UpdateAuditTrail();
             UpdateStatusTransitions();
             WebNavigate();
@@ -634,6 +635,7 @@ namespace IssuesPresentation.FormRender
         public bool Save(bool isClosing)
         {
             // if isClosing save without questions and return true
+            PropertyEditors.ForEach(pe => pe.UpdateValueSource());
             UpdateInstance();
             if (!ValidateRequiredProps())
             {
@@ -645,6 +647,8 @@ namespace IssuesPresentation.FormRender
             bool isNew = IssueViewModel.IsNew;
             var res = IssueViewModel.SaveChanges();
             HaveSavedChanges |= res;
+            if (res)
+                PropertyEditors.ForEach(pe => pe.RevertValueFromSource());
             if (!res)
             {
                 MsgProvider.MsgBox(
