@@ -73,6 +73,10 @@ namespace IssuesProvider
 
         private static Task<Uri> GetUriByBuddi(string buddiRequest)
         {
+            // ISSUES_DISCOVERY_URL names another discovery service in place of the fixed host
+            var discoveryUrl = Environment.GetEnvironmentVariable("ISSUES_DISCOVERY_URL");
+            if (!string.IsNullOrEmpty(discoveryUrl))
+                buddiRequest = discoveryUrl.TrimEnd('/') + new Uri(buddiRequest).PathAndQuery;
             return Task.Factory.StartNew<Uri>(() =>
                   {
                       var request = (HttpWebRequest)WebRequest.Create(buddiRequest);
