@@ -156,7 +156,7 @@ namespace IssueService
             {
                 // An issue: a state's editable properties may leave out what its form gives
                 var form = Related(item, "Form").Select(r => Data("FormDefinition").FirstOrDefault(f => Text(f.Properties, "FormId") == r.Item2.Id)).FirstOrDefault();
-                foreach (var key in new[] { "_Classification", "_Discipline" }.Where(k => form != null && !props.ContainsKey(k)))
+                foreach (var key in form == null ? new string[0] : new[] { "_Classification", "_Discipline" }.Where(k => !props.ContainsKey(k)))
                 {
                     props[key] = form.Properties[key.Substring(1)];
                 }
