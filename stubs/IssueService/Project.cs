@@ -93,15 +93,11 @@ namespace IssueService
                 {
                     match = Text(item.Properties, name) == value;
                 }
-                else if (term.Groups[3].Success)
+                else
                 {
                     DateTime date;
                     match = DateTime.TryParse(Text(item.Properties, name), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out date)
                         && date > DateTime.Parse(value, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal);
-                }
-                else
-                {
-                    match = string.CompareOrdinal(Text(item.Properties, name), value) > 0;
                 }
                 if (!match)
                 {
