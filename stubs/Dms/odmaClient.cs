@@ -36,11 +36,14 @@ namespace ODMAManagedArx
             }
         }
 
+        private static readonly object LogLock = new object();
+
         public static void writeLogMessage(LOGGER_SEVERITY severity, string message)
         {
             var log = Environment.GetEnvironmentVariable("DMS_LOG");
-            File.AppendAllText(string.IsNullOrEmpty(log) ? Path.Combine(Path.GetTempPath(), "dms-client.log") : log,
-                $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {severity} {message}{Environment.NewLine}");
+            lock (LogLock)
+                File.AppendAllText(string.IsNullOrEmpty(log) ? Path.Combine(Path.GetTempPath(), "dms-client.log") : log,
+                    $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {severity} {message}{Environment.NewLine}");
         }
 
         public static void RecordFeatureCommandUsage(string feature)
