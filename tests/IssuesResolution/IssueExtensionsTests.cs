@@ -75,6 +75,10 @@ namespace Tests.IssuesResolution
             var back = Assert.IsType<AcadIndicator>(issue.GetIndicator());
             Assert.Equal(("plan.dwg", "1F", "id"), (back.FileName, back.LayoutId, back.Location));
             Assert.Equal(new[] { "4", "5" }, back.ElementId);
+
+            issue.SetIndicator(new AcadIndicator { FileName = @"C:\R&D\a=b <1>.dwg", Location = "id&#1", LayoutId = "1F" });
+            back = Assert.IsType<AcadIndicator>(issue.GetIndicator());
+            Assert.Equal((@"C:\R&D\a=b <1>.dwg", "id&#1", "1F"), (back.FileName, back.Location, back.LayoutId));
         }
 
         [Fact]

@@ -12,6 +12,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.ApplicationServices;
 using System.Web;
 using System.Globalization;
+using System.Text.RegularExpressions;
 
 namespace IssuesResolution
 {
@@ -88,7 +89,7 @@ namespace IssuesResolution
             string filename = indicator.FileName;
             if (filename.StartsWith("file://"))
             {
-                filename = new Uri(filename).AbsolutePath;
+                filename = new Uri(filename).LocalPath;
             }
             filename = System.IO.Path.GetFileName(filename);
             foreach (Document doc in Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager)
@@ -286,10 +287,11 @@ namespace IssuesResolution
             string[] elements = indicator.Split('?');
             Type = elements[0];
             Params = new Dictionary<string, string>();
-            string[] pairs = elements[1].Split('&');
+            // '&' separates the pairs; the '&' that starts an encoded character belongs to its value
+            string[] pairs = Regex.Split(elements[1], @"&(?!#?\w+;)");
             foreach (string p in pairs)
             {
-                string[] param = p.Split('=');
+                string[] param = p.Split(new[] { '=' }, 2);
                 Params.Add(param[0], HttpUtility.HtmlDecode(param[1]));
             }
         }

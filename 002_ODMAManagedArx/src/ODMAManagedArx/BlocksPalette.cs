@@ -368,8 +368,10 @@ namespace ODMAManagedArx
                     {
                         // Without a readable delegate the command is executed again. This handler
                         // is detached at this point, so it does not intercept that call.
-                        e.Command.Execute(e);
+                        e.Command.Execute(e.Parameter);
                     }
+                    // Handled, so that the command does not run once more after this handler.
+                    e.Handled = true;
                     // Re-attached so the next execution of the command is intercepted again.
                     commandBinding.PreviewExecuted += _previewExecutedHandler;
                     break;
