@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Web;
 
 namespace IssuesPresentation
@@ -16,9 +17,10 @@ namespace IssuesPresentation
             var ptype = indicator.Split(new char[1] { '?' });
             Type = ptype[0];
             Params = new Dictionary<string, string>();
-            foreach (var pm in ptype[1].Split(new char[1] { '&' }))
+            // '&' separates the pairs; the '&' that starts an encoded character belongs to its value
+            foreach (var pm in Regex.Split(ptype[1], @"&(?!#?\w+;)"))
             {
-                var pp = pm.Split(new char[1] { '=' });
+                var pp = pm.Split(new char[1] { '=' }, 2);
                 Params.Add(pp[0],HttpUtility.HtmlDecode(pp[1]));
             }
         }
@@ -28,9 +30,8 @@ namespace IssuesPresentation
         public override string ToString()
         {
             return Type + "?" +
-                   Params.Select(
-                       p => p.Key + "=" + HttpUtility.HtmlEncode(p.Value))
-                       .Aggregate((a, b) => a + "&" + b);
+                   string.Join("&", Params.Select(
+                       p => p.Key + "=" + HttpUtility.HtmlEncode(p.Value)));
         }
 
         public string FileName
@@ -52,7 +53,7 @@ namespace IssuesPresentation
                     return Params["ElementId"].Split(new char[1] { ';' }).ToList();
                 return new List<string>();
             }
-            set { Params["ElementId"] = value.Aggregate((a, b) => a + ";" + b); }
+            set { Params["ElementId"] = string.Join(";", value); }
 
         }
 
@@ -78,7 +79,7 @@ namespace IssuesPresentation
                     return Params["RevitConnectorID"].Split(new char[1] { ';' }).ToList();
                 return new List<string>();
             }
-            set { Params["RevitConnectorID"] = value.Aggregate((a, b) => a + ";" + b); }
+            set { Params["RevitConnectorID"] = string.Join(";", value); }
         }
     }
 
@@ -102,7 +103,7 @@ namespace IssuesPresentation
                     return Params["ElementIds"].Split(new char[1] { ' ' }).ToList();
                 return new List<string>();
             }
-            set { Params["ElementIds"] = value.Aggregate((a, b) => a + " " + b); }
+            set { Params["ElementIds"] = string.Join(" ", value); }
         }
 
         public string BridgeType

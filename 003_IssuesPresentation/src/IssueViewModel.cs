@@ -392,7 +392,7 @@ namespace IssuesPresentation
                 if (!value.HasValue)
                     _issue.Instance.properties["Closed"] = null;
                 else
-                    _issue.Instance.properties["Closed"] = value.Value ? "True" : "False";
+                    _issue.Instance.properties["Closed"] = value.Value;
                 OnPropertyChanged(PropertySupport.ExtractPropertyName(() => Closed));
                 IsModified = true;
             }
@@ -549,11 +549,20 @@ namespace IssuesPresentation
                 () =>
                 {
                     CommentsLoading = true;
-                    _allComments = _issue.Comments.OrderBy(c => c.DateModified).Reverse();
-                    _comments = _allComments.Take(1);
-                    CommentsLoading = false;
-                    OnPropertyChanged(PropertySupport.ExtractPropertyName(() => Comments));
-                    OnPropertyChanged(PropertySupport.ExtractPropertyName(() => AllComments));
+                    try
+                    {
+                        _allComments = _issue.Comments.OrderBy(c => c.DateModified).Reverse();
+                        _comments = _allComments.Take(1);
+                        CommentsLoading = false;
+                        OnPropertyChanged(PropertySupport.ExtractPropertyName(() => Comments));
+                        OnPropertyChanged(PropertySupport.ExtractPropertyName(() => AllComments));
+                    }
+                    catch (Exception e)
+                    {
+                        // the comments are asked for again the next time they are read
+                        CommentsLoading = false;
+                        MsgProvider.LogMessage("Failed to load the comments", LogSeverity.Error, false, e);
+                    }
                 });
         }
 
@@ -594,7 +603,20 @@ namespace IssuesPresentation
             Task.Factory.StartNew(() =>
                 {
                     CommentsLoading = true;
-                    _issue.AddComment(comment);
+                    var added = false;
+                    try
+                    {
+                        added = _issue.AddComment(comment);
+                    }
+                    catch (Exception e)
+                    {
+                        MsgProvider.LogMessage(LocalizedStrings.IssueViewModel_AddComment_Failed_to_add_the_comment, LogSeverity.Error, false, e);
+                    }
+                    if (!added)
+                    {
+                        _issuesListVm.CurrentApp.Dispatcher.Invoke(() =>
+                            MsgProvider.MsgBox(LocalizedStrings.IssueViewModel_AddComment_Failed_to_add_the_comment, LocalizedStrings.IssueFormVm_AddComment, MessageBoxButton.OK, MessageBoxImage.Hand));
+                    }
                     ReloadComments();
                 });
         }
@@ -621,7 +643,8 @@ namespace IssuesPresentation
                     {
                         if (av != null)
                         {
-                            _attachments.Add(new AttachmentViewModel(this, av, AttachmentPropertyChanged));
+                            lock (_attachmentsSync)
+                                _attachments.Add(new AttachmentViewModel(this, av, AttachmentPropertyChanged));
                             OnPropertyChanged(PropertySupport.ExtractPropertyName(() => Attachments));
                             UpdateAttachmentsLoading();
                         }
@@ -652,7 +675,8 @@ namespace IssuesPresentation
                         AttachmentsLoading = true;
                         if (_issue.RemoveAttachment(attach))
                         {
-                            _attachments.RemoveAll((AttachmentViewModel AVM) => AVM.Attachment == attach);
+                            lock (_attachmentsSync)
+                                _attachments.RemoveAll((AttachmentViewModel AVM) => AVM.Attachment == attach);
                             OnPropertyChanged(PropertySupport.ExtractPropertyName(() => Attachments));
                         }
                     }

@@ -144,7 +144,7 @@ namespace IssuesPresentation
 
         public bool ProjectNotLoaded
         {
-            get { return (_project == null || !FailedToLoad) && !IsLoading; }
+            get { return (_project == null || FailedToLoad) && !IsLoading; }
         }
 
         public bool FailedToLoad { get; set; }

@@ -780,6 +780,15 @@ namespace IssuesPresentation {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Failed to add the comment..
+        /// </summary>
+        public static string IssueViewModel_AddComment_Failed_to_add_the_comment {
+            get {
+                return ResourceManager.GetString("IssueViewModel_AddComment_Failed_to_add_the_comment", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Failed to delete the attachment: {0}.
         /// </summary>
         public static string IssueViewModel_DeleteAttachment_Failed_to_delete_the_attachment {

@@ -114,8 +114,12 @@ namespace IssuesPresentation
         public void RefreshFilter()
         {
             _innerList = _origList.Where(i => PassesFilter(i)).ToList();
+            if (CurrentPageIdx > PageCount)
+                CurrentPageIdx = PageCount;
             if (SortInfo.HasValue)
                 OnGridSorting(SortInfo.Value.PropertyName, SortInfo.Value.Direction == ListSortDirection.Ascending, false);
+            else
+                Refresh();
         }
 
         public void RefreshSorting()

@@ -2,6 +2,7 @@ using System.Collections;
 using System.Collections.Generic;
 using IssuesPresentation;
 using IssuesPresentation.FormRender;
+using IssuesPresentation.Utils;
 using IssuesProvider;
 using IssuesProvider.IrsModel;
 using Xunit;
@@ -23,6 +24,9 @@ namespace Tests.IssuesPresentation
             Assert.Equal("/ACAD?FileName=x&lt;y&gt;.dwg&ElementId=5;6&LayoutId=L1", made.ToString());
             Assert.Empty(new ACADIssueIndicator("/ACAD?FileName=f").ElementId);
             Assert.Null(new ACADIssueIndicator("/ACAD?FileName=f").Location);
+
+            var back = new ACADIssueIndicator(new ACADIssueIndicator { FileName = "R&D a=b.dwg", Location = "x&#1" }.ToString());
+            Assert.Equal(("R&D a=b.dwg", "x&#1"), (back.FileName, back.Location));
         }
 
         [Fact]
@@ -33,6 +37,8 @@ namespace Tests.IssuesPresentation
             Assert.Equal(("m1", "Site", "Civil"), (model.ModelId, model.ModelName, model.BridgeType));
             model.ElementId = new List<string> { "a", "b" };
             Assert.Equal("a b", model.Params["ElementIds"]);
+            model.ElementId = new List<string>();
+            Assert.Equal("", model.Params["ElementIds"]);
 
             var navigator = new NavigatorIssueIndicator("/DgnDb?RevitConnectorID=7;8&ElementId=9");
             Assert.Equal(new[] { "7", "8" }, navigator.ElementId);
@@ -60,6 +66,31 @@ namespace Tests.IssuesPresentation
             Assert.True(NavigatorIssueIndicator.Is("/DgnDb?RevitConnectorID=1"));
             Assert.True(RevitIssueIndicator.Is("/Revit?ElementId=1"));
             Assert.False(RevitIssueIndicator.Is("/ACAD?ElementId=1"));
+        }
+
+        /// <summary>An issue's row without the list, whose context menu needs the panel</summary>
+        class IssueRow : IssueViewModel
+        {
+            public IssueRow(Issue issue) : base(issue, null) { }
+            protected override void UpdateContextMenu() { }
+        }
+
+        [Fact]
+        public void AnIssueRowKeepsItsClosedState()
+        {
+            var row = new IssueRow(new Issue(new Instance { className = "CivilIssue", properties = new Dictionary<string, object>() }, null));
+            row.Closed = true;
+            Assert.True(row.Closed);
+            row.Closed = false;
+            Assert.False(row.Closed);
+        }
+
+        [Fact]
+        public void ACommandRunsWithItsOwnParameterWhenTheBindingGivesNone()
+        {
+            object ran = null;
+            new ObservableCommand(p => true, p => ran = p, "own").Execute(null);
+            Assert.Equal("own", ran);
         }
 
         [Fact]

@@ -304,7 +304,7 @@ namespace IssuesResolution
         {
             return Type
                 + "?"
-                + Params.Select(p => p.Key + "=" + HttpUtility.HtmlEncode(p.Value)).Aggregate((a, b) => a + "&" + b);
+                + string.Join("&", Params.Select(p => p.Key + "=" + HttpUtility.HtmlEncode(p.Value)));
         }
 
         public string FileName
@@ -333,7 +333,7 @@ namespace IssuesResolution
             }
             set
             {
-                Params["ElementId"] = value.Aggregate((a, b) => a + ";" + b);
+                Params["ElementId"] = string.Join(";", value);
             }
         }
     }
@@ -404,7 +404,7 @@ namespace IssuesResolution
             }
             set
             {
-                Params["ElementIds"] = value.Aggregate((a, b) => a + " " + b);
+                Params["ElementIds"] = string.Join(" ", value);
             }
         }
 

@@ -64,10 +64,9 @@ namespace IssuesPresentation.FormRender
         public static Image Base64ToImage(String base64)
         {
             byte[] bytes = Convert.FromBase64String(base64);
-            using (MemoryStream msIn = new MemoryStream(bytes, 0, bytes.Length))
-            {
-                return Image.FromStream(msIn, true);
-            }
+            // the image reads its stream for as long as it lives, so the stream stays open
+            MemoryStream msIn = new MemoryStream(bytes, 0, bytes.Length);
+            return Image.FromStream(msIn, true);
         }
 
 

@@ -4,6 +4,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Web;
 using System.Web.Script.Serialization;
 using System.Xml;
 using IssuesProvider;
@@ -38,13 +39,15 @@ namespace IssuesPresentation.FormRender
             _allProjectUsers = Users.Instances.Where(i => i.IsProjectMember).AsJson();
             var me = Users.Instances.Where(i => i.IsProjectMember).Select(i => i.ProjectMember).FirstOrDefault(pm => !pm.IsRole && pm.Name == currentUser);
             var fullname = me != null ? me.Name.Split(' ') : currentUser.Split(' ');
-            _currentUserJson = string.Format("{{Id: '{0}', GivenName : '{1}', SurName : '{2}', UserEmail : '{3}', UserName : '{4}'}}", me != null ? me.UserId : "", fullname[0], (fullname.Length > 1 ? fullname[1] : ""), me != null ? me.Email : "", currentUser);
+            _currentUserJson = string.Format("{{Id: '{0}', GivenName : '{1}', SurName : '{2}', UserEmail : '{3}', UserName : '{4}'}}", new[] { me != null ? me.UserId : "", fullname[0], (fullname.Length > 1 ? fullname[1] : ""), me != null ? me.Email : "", currentUser }.Select(HttpUtility.JavaScriptStringEncode).ToArray());
         }
 
         public string GetImagePath(string imageId)
         {
             try
             {
+                // the renderer's update clears the folder first
+                _updateRenderer.Wait();
                 var img = GetFile(_project, imageId);
                 var renderFilePath = GetRenderFilePath(imageId);
                 File.WriteAllBytes(renderFilePath, img.File);
@@ -59,6 +62,8 @@ namespace IssuesPresentation.FormRender
 
         public string BuildFormPage(FormDefinition definition, Issue issue, IssueClass issClass, bool redefineStates)
         {
+            // The page and the images go into the renderer's folder once its update has cleared it
+            _updateRenderer.Wait();
             var imagePullTasks = new Dictionary<string, Task<bool>>();
             //Pull all images in background
             foreach (XmlElement elem in definition.DefinitionXml.SelectNodes(".//Image/FileId"))

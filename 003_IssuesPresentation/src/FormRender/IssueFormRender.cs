@@ -186,7 +186,7 @@ namespace IssuesPresentation.FormRender
             }
 
             // skip unchanged value
-            if (ValueBinding.GetValue(DataConext.Issue.Instance) == Value)
+            if (Equals(ValueBinding.GetValue(DataConext.Issue.Instance), Value))
             {
                 return;
             }
@@ -253,7 +253,7 @@ namespace IssuesPresentation.FormRender
         public PropertyBinding(string classPropertName)
         {
             _classPropertyName = classPropertName;
-            _propertyName = _classPropertyName;
+            _propertyName = _classPropertyName.Substring(_classPropertyName.LastIndexOf('.') + 1);
         }
 
         /// <summary>
@@ -394,7 +394,7 @@ namespace IssuesPresentation.FormRender
 
             try
             {
-                var imagePath = System.IO.Path.GetTempFileName() + ".png";
+                var imagePath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid() + ".png");
                 attMd.Image.ToFile(imagePath);
                 if (File.Exists(imagePath))
                 {
@@ -527,7 +527,17 @@ namespace IssuesPresentation.FormRender
                     {
                         Thread.CurrentThread.Join(500);
                         web.Dispatcher.BeginInvoke(DispatcherPriority.Background,
-                           new Action(() => web.InvokeScript("setRendererSize", ((uint)web.ActualWidth).ToString() + "px", ((uint)web.ActualHeight).ToString() + "px")));
+                           new Action(() =>
+                           {
+                               try
+                               {
+                                   web.InvokeScript("setRendererSize", ((uint)web.ActualWidth).ToString() + "px", ((uint)web.ActualHeight).ToString() + "px");
+                               }
+                               catch (Exception excpt)
+                               {
+                                   IssuesProvider.IrsClient.MsgProvider.LogMessage("(web_LoadCompleted) Failed to invoke 'setRendererSize' script", LogSeverity.Error, false, excpt);
+                               }
+                           }));
                     });
             }
             catch (Exception excpt)

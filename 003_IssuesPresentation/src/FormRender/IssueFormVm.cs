@@ -434,32 +434,40 @@ namespace IssuesPresentation.FormRender
                             continue;
                         }
                         IssueViewModel.Issue.Instance.properties[pv.Key] = pv.Value;
-                        var gridName = IssueViewModel.Issue.GridItemsClass;
-                        if (string.IsNullOrEmpty(gridName) && GridInstances.Any())
-                        {
-                            gridName = GridInstances.FirstOrDefault().className;
-                        }
-                        if (!string.IsNullOrEmpty(gridName))
-                        {
-                            ArrayList gridItems = null;
-                            if (IssueViewModel.Issue.Instance.properties.ContainsKey(gridName))
-                            {
-                                gridItems = IssueViewModel.Issue.Instance.properties[gridName] as ArrayList;
-                            }
-                            if (null == gridItems)
-                            {
-                                gridItems = new ArrayList();
-                            }
-                            UpdateFromGrid(gridItems, GridInstances);
-                            IssueViewModel.Issue.Instance.properties[gridName] = gridItems;
-                        }
                     }
                 }
+            }
+
+            // The grid's rows change apart from the issue's own fields
+            var gridName = IssueViewModel.Issue.GridItemsClass;
+            if (string.IsNullOrEmpty(gridName) && GridInstances.Any())
+            {
+                gridName = GridInstances.FirstOrDefault().className;
+            }
+            if (!string.IsNullOrEmpty(gridName))
+            {
+                ArrayList gridItems = null;
+                if (IssueViewModel.Issue.Instance.properties.ContainsKey(gridName))
+                {
+                    gridItems = IssueViewModel.Issue.Instance.properties[gridName] as ArrayList;
+                }
+                if (null == gridItems)
+                {
+                    gridItems = new ArrayList();
+                }
+                UpdateFromGrid(gridItems, GridInstances);
+                IssueViewModel.Issue.Instance.properties[gridName] = gridItems;
             }
         }
 
         private void UpdateFromGrid(ArrayList origGrid, List<Instance> rowInstances)
         {
+            // rows removed in the form leave the grid
+            foreach (var removed in origGrid.Cast<Dictionary<string, object>>()
+                .Where(gRow => !rowInstances.Any(gridRow => String.Equals(gridRow.instanceId, gRow["id"].ToString(), StringComparison.OrdinalIgnoreCase))).ToList())
+            {
+                origGrid.Remove(removed);
+            }
             foreach (var gridRow in GridInstances)
             {
                 Dictionary<string, object> origRow = null;

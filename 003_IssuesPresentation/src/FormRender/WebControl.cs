@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
@@ -22,7 +23,7 @@ namespace IssuesPresentation.FormRender
     public class WebControlInterop
     {
         private WebCommandHandler _webHandler;
-        private Dictionary<string, String> _CmdResults = new Dictionary<string, string>();
+        private ConcurrentDictionary<string, String> _CmdResults = new ConcurrentDictionary<string, string>();
         public const string RequestResultInProgressToken = "...";
 
         public WebControlInterop(WebCommandHandler webHandler)
@@ -33,7 +34,8 @@ namespace IssuesPresentation.FormRender
         {
             if (urlData == null)
                 return;
-            _webHandler.ProcessUrlData(Uri.UnescapeDataString(urlData));
+            // ProcessUrlData decodes the data itself
+            _webHandler.ProcessUrlData(urlData);
         }
         public void SendCmdToApp(string commandData)
         {
@@ -55,11 +57,12 @@ namespace IssuesPresentation.FormRender
             if (cmdData.ContainsKey("command") && !cmdData.ContainsKey("requestId"))
                 return;
             var requestId = cmdData["requestId"];
-            if (_CmdResults.ContainsKey(requestId))
+            String previous;
+            if (_CmdResults.TryGetValue(requestId, out previous))
             {
-                if (RequestResultInProgressToken == _CmdResults[requestId])
+                if (RequestResultInProgressToken == previous)
                     return;
-                _CmdResults.Remove(requestId);
+                _CmdResults.TryRemove(requestId, out _);
             }
             if (cmdData.ContainsKey("async"))
             {
@@ -74,7 +77,7 @@ namespace IssuesPresentation.FormRender
                     }
                     else
                     {
-                        _CmdResults.Remove(requestId);
+                        _CmdResults.TryRemove(requestId, out _);
                     }
                 });
             }
@@ -87,15 +90,14 @@ namespace IssuesPresentation.FormRender
                 }
                 else
                 {
-                    _CmdResults.Remove(requestId);
+                    _CmdResults.TryRemove(requestId, out _);
                 }
             }
         }
         public string GetCmdResult(string requestId)
         {
-            if (_CmdResults.ContainsKey(requestId))
-                return _CmdResults[requestId];
-            return null;
+            String result;
+            return _CmdResults.TryGetValue(requestId, out result) ? result : null;
         }
     }
 
@@ -240,7 +242,7 @@ namespace IssuesPresentation.FormRender
             {
                 if (!cmdData.ContainsKey("dataUrl"))
                     return null;
-                string tmpImg = Path.GetTempFileName() + ".bmp";
+                string tmpImg = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".bmp");
                 var base64Data = cmdData["dataUrl"].Split(',');
                 try
                 {

@@ -26,6 +26,10 @@ namespace IssuesPresentation.Utils
 
         public virtual void Execute(Object parameter)
         {
+            if (parameter == null)
+            {
+                parameter = Paramater;
+            }
             if (Observer != null && !Observer.WillStart(this, parameter))
             {
                 return;
