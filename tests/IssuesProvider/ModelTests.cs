@@ -75,6 +75,7 @@ namespace Tests.IssuesProvider
             Assert.Equal(480, form.Form.Height);
             Assert.Equal("Main", form.DefinitionXml.SelectSingleNode("/root/Form/Name").InnerText);
             Assert.Equal("640", form.DefinitionXml.SelectSingleNode("/root/Form/Width").InnerText);
+            Assert.Equal("Défaut", MakeForm("{'Form':{'Name':'Défaut'}}").DefinitionXml.SelectSingleNode("/root/Form/Name").InnerText);
         }
 
         [Fact]
@@ -157,7 +158,7 @@ namespace Tests.IssuesProvider
         public void GridItemsAreTheRowsOfListPropertiesThatAreNotMultiValues()
         {
             var issue = MakeIssue(Parse(@"{'properties':{'_Subject':'s','Defects':[{'id':'r1','Size':2},{'id':'r2'}],
-                'x__multi':[{'id':'m'}],'multi_y':['a'],'_AssignedUsers':[{'id':'u'}]}}").properties);
+                'x__multi':[{'id':'m'}],'multi_y':['a'],'z_multi':['b','c'],'_AssignedUsers':[{'id':'u'}]}}").properties);
 
             var rows = issue.GetGridItems();
             Assert.Equal(new[] { "r1", "r2" }, rows.Select(r => r.instanceId));
@@ -184,6 +185,7 @@ namespace Tests.IssuesProvider
             var site = new IssueClass { ClassName = "CivilIssue", Classification = "Site", DisplayName = "Site" };
             var categories = new Dictionary<IssueClass, int> { [site] = 1 };
             Assert.True(categories.ContainsKey(new IssueClass { ClassName = "CivilIssue", Classification = "Site", DisplayName = "Site" }));
+            Assert.True(categories.ContainsKey(new IssueClass { ClassName = "CivilIssue", Classification = "Site", DisplayName = "Site issue" }));
             Assert.False(site.Equals(new IssueClass { ClassName = "CivilIssue", Classification = "Office", DisplayName = "Site" }));
             Assert.False(site.Equals(new IssueClass { ClassName = "Other", Classification = "Site", DisplayName = "Site" }));
         }

@@ -77,7 +77,7 @@ namespace IssuesProvider.IrsModel
                 {
                     var definitionString = DefinitionString;
                     var stringReader = System.Xml.Linq.XDocument.Load(System.Runtime.Serialization.Json.JsonReaderWriterFactory
-                         .CreateJsonReader(System.Text.Encoding.ASCII.GetBytes(definitionString),
+                         .CreateJsonReader(System.Text.Encoding.UTF8.GetBytes(definitionString),
                             new System.Xml.XmlDictionaryReaderQuotas()));
                     _definitionXml = stringReader.ToXmlDocument();
                 }

@@ -117,7 +117,7 @@ namespace IssuesProvider.IrsModel
         {
             try
             {
-                if (_getAllIssuesByDate == null)
+                if (_getAllIssuesByDate == null || Math.Abs((preDate - _issuesByDateSince).Days) >= 1)
                 {
                     RequestIssuesByDate(preDate, false);
                 }
@@ -197,6 +197,7 @@ namespace IssuesProvider.IrsModel
                 return;
             }
 
+            _issuesByDateSince = preDate;
             _getAllIssuesByDate = Task.Factory.StartNew(() =>
             {
                 try
@@ -306,7 +307,8 @@ namespace IssuesProvider.IrsModel
                 }
                 catch
                 {
-                    return null;
+                    // no workflow is known for any class
+                    return new Dictionary<IssueClass, Workflow>();
                 }
             });
             if (!asyncTask)
@@ -416,6 +418,7 @@ namespace IssuesProvider.IrsModel
 
         Task<Dictionary<IssueClass, List<Issue>>> _getAllIssues;
         Task<Dictionary<IssueClass, List<Issue>>> _getAllIssuesByDate;
+        DateTime _issuesByDateSince;
         Task<Dictionary<IssueClass, Dictionary<string, FormDefinition>>> _getFormDefinitions;
         Task<List<ProjectMember>> _getUsers;
         Task<Dictionary<IssueClass, Workflow>> _getWorkflows;

@@ -484,7 +484,7 @@ namespace IssuesProvider.IrsModel
 			{
 				foreach (var val in prop.Value as ArrayList)
 				{
-					if (!prop.Key.EndsWith("__multi") &&
+					if (!prop.Key.EndsWith("_multi") &&
 						!prop.Key.StartsWith("multi_") &&
 						!prop.Key.StartsWith("_AssignedUsers", StringComparison.OrdinalIgnoreCase))
 					{

@@ -12,7 +12,7 @@ namespace IssuesProvider.IrsModel
 
 		public override int GetHashCode()
 		{
-			return this.DisplayName.GetHashCode() ^ ClassName.GetHashCode();
+			return this.Classification.GetHashCode() ^ ClassName.GetHashCode();
 		}
 
 		public override bool Equals(object obj)

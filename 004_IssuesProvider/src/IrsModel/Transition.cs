@@ -56,7 +56,7 @@ namespace IssuesProvider.IrsModel
 
             int noteInt = GetInt(props, "Notes");
 
-            Note = (TransitionNotesEnum) ((noteInt >= 0) ? noteInt : 1);
+            Note = (TransitionNotesEnum) ((noteInt > 0) ? noteInt : 1);
 
             PropAssigns = new List<KeyValuePair<string, string>>();
             List<object> assigns = GetCollection(props, "PropertyAssignments");
