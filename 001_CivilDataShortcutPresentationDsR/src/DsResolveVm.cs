@@ -184,6 +184,7 @@ namespace CivilDataShortcut.Presentation.DsResolve {
                             sourcePath = item.OrigFilePath;
                             pendingBrowse[targetKey] = sourcePath;
                             item.PathToNew = savedTargetFolder + item.OrigFileName;
+                            item.ValidateAll(true);
                             continue;
 
                         } else {
