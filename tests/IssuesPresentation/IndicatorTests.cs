@@ -68,17 +68,10 @@ namespace Tests.IssuesPresentation
             Assert.False(RevitIssueIndicator.Is("/ACAD?ElementId=1"));
         }
 
-        /// <summary>An issue's row without the list, whose context menu needs the panel</summary>
-        class IssueRow : IssueViewModel
-        {
-            public IssueRow(Issue issue) : base(issue, null) { }
-            protected override void UpdateContextMenu() { }
-        }
-
         [Fact]
         public void AnIssueRowKeepsItsClosedState()
         {
-            var row = new IssueRow(new Issue(new Instance { className = "CivilIssue", properties = new Dictionary<string, object>() }, null));
+            var row = new Tests.IssuesResolution.IssueExtensionsTests.IssueRow(new Issue(new Instance { className = "CivilIssue", properties = new Dictionary<string, object>() }, null));
             row.Closed = true;
             Assert.True(row.Closed);
             row.Closed = false;

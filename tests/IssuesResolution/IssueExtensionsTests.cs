@@ -17,7 +17,7 @@ namespace Tests.IssuesResolution
     public class IssueExtensionsTests
     {
         /// <summary>An issue's row without the list, whose context menu needs the panel</summary>
-        class IssueRow : IssueViewModel
+        internal class IssueRow : IssueViewModel
         {
             public IssueRow(Issue issue) : base(issue, null) { }
             protected override void UpdateContextMenu() { }
