@@ -58,9 +58,9 @@ namespace CivilDataShortcut.Presentation.DsResolve {
                 _IsUnresolvedSelected = value;
 
                 if (_IsUnresolvedSelected) {
-                    var ufItems = Items.Where(i => string.IsNullOrEmpty(i.ResolvedPath));
+                    var unresolvedItems = Items.Where(i => string.IsNullOrEmpty(i.ResolvedPath));
                     foreach (var item in Items) {
-                        item.IsItemSelected = ufItems.Contains(item);
+                        item.IsItemSelected = unresolvedItems.Contains(item);
                     }
                 }
                 OnPropertyChanged(PropertySupport.ExtractPropertyName(() => IsUnresolvedSelected));

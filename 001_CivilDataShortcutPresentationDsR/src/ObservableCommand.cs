@@ -11,14 +11,14 @@ namespace CivilDataShortcut.Presentation.DsResolve
     {
         private readonly Predicate<object> _canExecute;  // commands can specify whether they can be performed
         private readonly Action<object> _execute;  // actual body of commands (put into XAML)
-        public object Paramater;
+        public object Parameter;
 
         // used in WPF by default
         public ObservableCommand(Predicate<object> canExecute, Action<object> execute, object parameter = null)
         {
             _canExecute = canExecute;
             _execute = execute;
-            Paramater = parameter;
+            Parameter = parameter;
         }
 
         // method invoked by XAML to execute the command
@@ -32,7 +32,7 @@ namespace CivilDataShortcut.Presentation.DsResolve
         {
             if (parameter == null)
             {
-                parameter = Paramater;
+                parameter = Parameter;
             }
 
             return _canExecute(parameter);

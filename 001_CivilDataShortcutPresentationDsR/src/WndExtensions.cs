@@ -26,8 +26,7 @@ namespace CivilDataShortcut.Presentation.DsResolve
             var src = PresentationSource.FromVisual(v) as HwndSource;
             // The raw handle is wrapped so Windows Forms dialogs can take the WPF window as their
             // owner.
-            var args = new LegacyWindow(src.Handle);
-            return args;
+            return new LegacyWindow(src.Handle);
         }
 
         // Wrapper class to hold the window details

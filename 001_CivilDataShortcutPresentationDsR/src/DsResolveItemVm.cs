@@ -47,13 +47,13 @@ namespace CivilDataShortcut.Presentation.DsResolve
 
         public string OrigFilePath
         {
-            get => _origfilePath;
+            get => _origFilePath;
             set
             {
                 // OrigFileName has no setter of its own and is derived here. For example,
                 // C:\Jobs\road.dwg gives road.dwg.
-                _origfilePath = value;
-                OrigFileName = Path.GetFileName(_origfilePath);
+                _origFilePath = value;
+                OrigFileName = Path.GetFileName(_origFilePath);
                 OnPropertyChanged(PropertySupport.ExtractPropertyName(() => OrigFilePath));
                 OnPropertyChanged(PropertySupport.ExtractPropertyName(() => OrigFileName));
             }
@@ -268,7 +268,7 @@ namespace CivilDataShortcut.Presentation.DsResolve
 
         #region backstores
 
-        private string _origfilePath;
+        private string _origFilePath;
         private bool _IsItemSelected;
 
         private string _odmaId = string.Empty;
