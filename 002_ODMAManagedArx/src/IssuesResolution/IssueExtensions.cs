@@ -16,7 +16,7 @@ using System.Text.RegularExpressions;
 
 namespace IssuesResolution
 {
-    internal static class Extensions
+    internal static class IssueExtensions
     {
         public static void SetIndicator(this Issue issue, IssueIndicatorBase indicator)
         {
@@ -34,7 +34,7 @@ namespace IssuesResolution
             }
             issue.Instance.properties.TryGetValue("_ElementId", out identifier);
             strIdentifier = identifier as string;
-            if (!string.IsNullOrEmpty(strIdentifier) && ModelIssueIndicator.Is(strIdentifier) && ModelIssueIndicator.Is(strIdentifier))
+            if (!string.IsNullOrEmpty(strIdentifier) && ModelIssueIndicator.Is(strIdentifier))
             {
                 return new ModelIssueIndicator(strIdentifier);
             }
@@ -222,7 +222,7 @@ namespace IssuesResolution
             {
                 try
                 {
-                    //make current the iucLayout before obtaining indicator elements      
+                    //make the indicator's layout current before obtaining indicator elements      
                     LayoutManager.Current.SetCurrentLayoutId(layoutId);
                 }
                 catch (System.Exception)
@@ -268,8 +268,7 @@ namespace IssuesResolution
             }
             if (objlist.Count != 0)
             {
-                ObjectId[] objlistarray = objlist.ToArray();
-                foundDoc.Editor.SetImpliedSelection(objlistarray);
+                foundDoc.Editor.SetImpliedSelection(objlist.ToArray());
                 Autodesk.AutoCAD.Internal.Utils.ZoomObjects(false);
             }
         }

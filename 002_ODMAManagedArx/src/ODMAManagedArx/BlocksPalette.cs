@@ -99,38 +99,38 @@ namespace ODMAManagedArx
                 return;
 
             // get current tabs
-            object currentTab = BlockStreamPaletteTabsHost.Instance.GetType().InvokeMember("mCurrentTab", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.GetField, null, BlockStreamPaletteTabsHost.Instance, null);
+            object tab = BlockStreamPaletteTabsHost.Instance.GetType().InvokeMember("mCurrentTab", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.GetField, null, BlockStreamPaletteTabsHost.Instance, null);
 
             // The tab field stays null until the host has built its tabs. The host's own
             // initializer is forced once here, and the field is read again.
-            if (currentTab == null)
+            if (tab == null)
             {
                 BlockStreamPaletteTabsHost.Instance.GetType().InvokeMember("initializePaletteTabsAndResizeIfNecessary", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.InvokeMethod, null, BlockStreamPaletteTabsHost.Instance, null);
-                currentTab = BlockStreamPaletteTabsHost.Instance.GetType().InvokeMember("mCurrentTab", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.GetField, null, BlockStreamPaletteTabsHost.Instance, null);
+                tab = BlockStreamPaletteTabsHost.Instance.GetType().InvokeMember("mCurrentTab", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.GetField, null, BlockStreamPaletteTabsHost.Instance, null);
             }
 
-            if (currentTab != null)
-                _currentDrawingTab = currentTab as CurrentTab;
+            if (tab != null)
+                _currentDrawingTab = tab as CurrentTab;
 
-            currentTab = BlockStreamPaletteTabsHost.Instance.GetType().InvokeMember("mRecentTab", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.GetField, null, BlockStreamPaletteTabsHost.Instance, null);
-            if (currentTab != null)
-                _recentDrawingTab = currentTab as RecentTab;
+            tab = BlockStreamPaletteTabsHost.Instance.GetType().InvokeMember("mRecentTab", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.GetField, null, BlockStreamPaletteTabsHost.Instance, null);
+            if (tab != null)
+                _recentDrawingTab = tab as RecentTab;
 
-            currentTab = BlockStreamPaletteTabsHost.Instance.GetType().InvokeMember("mLibrariesTab", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.GetField, null, BlockStreamPaletteTabsHost.Instance, null);
-            if (currentTab != null)
-                _otherDrawingTab = currentTab as LibrariesTab;
+            tab = BlockStreamPaletteTabsHost.Instance.GetType().InvokeMember("mLibrariesTab", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.GetField, null, BlockStreamPaletteTabsHost.Instance, null);
+            if (tab != null)
+                _otherDrawingTab = tab as LibrariesTab;
 
             // InvokeMember throws MissingFieldException when the favorites field does not exist.
             // Favorites then stays null and is simply left out.
             try
             {
-                currentTab = null;
-                currentTab = BlockStreamPaletteTabsHost.Instance.GetType().InvokeMember("mFavoritesTab", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.GetField, null, BlockStreamPaletteTabsHost.Instance, null);
+                tab = null;
+                tab = BlockStreamPaletteTabsHost.Instance.GetType().InvokeMember("mFavoritesTab", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.GetField, null, BlockStreamPaletteTabsHost.Instance, null);
             }
             catch (Exception) { }
 
-            if (currentTab != null)
-                _favoritesTab = currentTab;
+            if (tab != null)
+                _favoritesTab = tab;
 
             // Current, recent and libraries tabs are all required. Favorites is optional.
             if (_currentDrawingTab != null && _recentDrawingTab != null && _otherDrawingTab != null)
@@ -177,11 +177,11 @@ namespace ODMAManagedArx
                 pars[1] = true;
                 pars[2] = "";
 
-                foreach (var tb in tabs)
+                foreach (var tabIndex in tabs)
                 {
-                    pars[0] = tb;
+                    pars[0] = tabIndex;
 
-                    BlockStreamPaletteTabsHost.Instance.PaletteTabs.Activate(tb);
+                    BlockStreamPaletteTabsHost.Instance.PaletteTabs.Activate(tabIndex);
                     // re-create visuals
                     methodInfoToInvoke.Invoke(BlockStreamPaletteTabsHost.Instance.PaletteTabs, pars);
                 }

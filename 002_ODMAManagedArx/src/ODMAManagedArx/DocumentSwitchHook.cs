@@ -29,13 +29,13 @@ namespace ODMAManagedArx
         /// Repeated calls therefore never wrap one override in another. The backing field "m" +
         /// memberName on obj's base type is written directly.
         /// </summary>
-        internal static void AttachCommand(object obj, string memberName, OveloadCommandBase cmd)
+        internal static void AttachCommand(object obj, string memberName, OverloadCommandBase cmd)
         {
-            // get orignal command first so it will be saved by OveloadCommandBase
+            // get original command first so it will be saved by OverloadCommandBase
             ICommand originalCommand = Reflection.GetProperty(obj, memberName) as ICommand;
             if (originalCommand != null
-                && originalCommand is OveloadCommandBase)
-                originalCommand = (originalCommand as OveloadCommandBase).OriginalCommand;
+                && originalCommand is OverloadCommandBase)
+                originalCommand = (originalCommand as OverloadCommandBase).OriginalCommand;
 
             cmd.OriginalCommand = originalCommand;
 
@@ -54,17 +54,17 @@ namespace ODMAManagedArx
             if (null == RibbonServices.RibbonPaletteSet)
                 return;
 
-            var doSwitch = RibbonServices.RibbonPaletteSet.DocumentSwitchControl;
+            var documentSwitch = RibbonServices.RibbonPaletteSet.DocumentSwitchControl;
 
-            if (doSwitch == null)
+            if (documentSwitch == null)
                 return;
 
-            var docs = Reflection.GetField(doSwitch, "tabDrawings") as TabControl;
+            var drawingTabs = Reflection.GetField(documentSwitch, "tabDrawings") as TabControl;
 
-            if (docs == null)
+            if (drawingTabs == null)
                 return;
 
-            foreach (var drawingData in docs.Items)
+            foreach (var drawingData in drawingTabs.Items)
             {
                 if (drawingData.GetType().ToString() == "Autodesk.AutoCAD.ViewModel.DocumentSwitch.DrawingWindowData")
                 {
@@ -88,7 +88,7 @@ namespace ODMAManagedArx
     /// Forwards to OriginalCommand. Without one, CanExecute is true and Execute does nothing.
     /// Document is resolved again from DrawingWindowData's Doc on every access.
     /// </summary>
-    public class OveloadCommandBase : ICommand
+    public class OverloadCommandBase : ICommand
     {
         public ICommand OriginalCommand
         {
@@ -128,7 +128,7 @@ namespace ODMAManagedArx
     /// The DMS location is handed to Process.Start, which in .NET Framework uses the shell by
     /// default. Without a document, database or location, the original command runs.
     /// </summary>
-    public class OpenFileLocationCommand : OveloadCommandBase
+    public class OpenFileLocationCommand : OverloadCommandBase
     {
         public override void Execute(object parameter)
         {
@@ -151,7 +151,7 @@ namespace ODMAManagedArx
     /// Clipboard.SetText can throw, for instance when another process holds the clipboard. Then, as
     /// with no location, the original copy command runs.
     /// </summary>
-    public class CopyFullPathCommand : OveloadCommandBase
+    public class CopyFullPathCommand : OverloadCommandBase
     {
         public override void Execute(object parameter)
         {

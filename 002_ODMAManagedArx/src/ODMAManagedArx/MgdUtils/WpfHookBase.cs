@@ -11,17 +11,17 @@ using System.Windows.Interop;
 namespace ODMAManagedArx.MgdUtils
 {
     /// <summary>
-    /// Base class for all Wfp windows.
+    /// Base class for all WPF windows.
     /// </summary>
     public abstract class WpfHookBase : IHook
     {
-        public abstract void ProcessWfpWindow(System.Windows.Window window);
+        public abstract void ProcessWpfWindow(System.Windows.Window window);
 
         public WinHooks WinHook { get; set; }
 
         /// <summary>
         /// Windows without a WPF HwndSource, or whose root visual is not a Window, are skipped.
-        /// Only WPF windows reach ProcessWfpWindow.
+        /// Only WPF windows reach ProcessWpfWindow.
         /// </summary>
         public void ProcessWindow(IntPtr hwnd)
         {
@@ -33,7 +33,7 @@ namespace ODMAManagedArx.MgdUtils
             if (window == null)
                 return;
 
-            ProcessWfpWindow(window);
+            ProcessWpfWindow(window);
         }
     }
 }
