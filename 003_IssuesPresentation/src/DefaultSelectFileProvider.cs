@@ -6,17 +6,17 @@ namespace IssuesPresentation
 {
     public class DefaultSelectFileProvider : ISelectFileProvider
     {
-        public virtual string SelectFile(string dialogTitle, string fileTypeName, List<string> allowedExtenstions)
+        public virtual string SelectFile(string dialogTitle, string fileTypeName, List<string> allowedExtensions)
         {
             var addAllowAll = false;
-            if (allowedExtenstions.Count > 1 && allowedExtenstions.Contains("*.*"))
+            if (allowedExtensions.Count > 1 && allowedExtensions.Contains("*.*"))
             {
                 addAllowAll = true;
-                allowedExtenstions = allowedExtenstions.Where(s => s != "*.*").ToList();
+                allowedExtensions = allowedExtensions.Where(s => s != "*.*").ToList();
             }
 
-            var filter = fileTypeName + " (" + allowedExtenstions.Aggregate((a, b) => a + "," + b) + ")|" +
-                         allowedExtenstions.Aggregate((a, b) => a + ";" + b) + (addAllowAll ? "|" + LocalizedStrings.IssueFormVm_AddAttachmentCmdExecute_All_Files + "|*.*" : string.Empty);
+            var filter = fileTypeName + " (" + allowedExtensions.Aggregate((a, b) => a + "," + b) + ")|" +
+                         allowedExtensions.Aggregate((a, b) => a + ";" + b) + (addAllowAll ? "|" + LocalizedStrings.IssueFormVm_AddAttachmentCmdExecute_All_Files + "|*.*" : string.Empty);
 
             var dlg = new OpenFileDialog
             {
@@ -33,13 +33,13 @@ namespace IssuesPresentation
             return string.Empty;
         }
 
-        public virtual List<string> SelectFiles(string dialogTitle, string fileTypeName, List<string> allowedExtenstions)
+        public virtual List<string> SelectFiles(string dialogTitle, string fileTypeName, List<string> allowedExtensions)
         {
 
             var dlg = new OpenFileDialog
             {
-                Filter = fileTypeName + " (" + allowedExtenstions.Aggregate((a, b) => a + "," + b) + ")|" +
-                         allowedExtenstions.Aggregate((a, b) => a + ";" + b),
+                Filter = fileTypeName + " (" + allowedExtensions.Aggregate((a, b) => a + "," + b) + ")|" +
+                         allowedExtensions.Aggregate((a, b) => a + ";" + b),
                 Title = dialogTitle,
                 Multiselect = true
             };

@@ -7,8 +7,8 @@ namespace IssuesPresentation
     /// </summary>
     public interface ISelectFileProvider
     {
-        string SelectFile(string dialogTitle, string fileTypeName, List<string> allowedExtenstions);
+        string SelectFile(string dialogTitle, string fileTypeName, List<string> allowedExtensions);
 
-        List<string> SelectFiles(string dialogTitle, string fileTypeName, List<string> allowedExtenstions);
+        List<string> SelectFiles(string dialogTitle, string fileTypeName, List<string> allowedExtensions);
     }
 }

@@ -46,7 +46,7 @@ namespace IssuesPresentation
 
         #region Public fields
 
-        private bool _isloading;
+        private bool _isLoading;
         private IssueClassViewModel _selectedClass = null;
         private bool _showDetails;
         private IssueViewModel _selectedIssue;
@@ -477,7 +477,7 @@ namespace IssuesPresentation
 
         private void ReloadIssues()
         {
-            bool ForAlltime = string.Equals(_selectedDTLimit, LocalizedStrings.ForAlltime);
+            bool forAllTime = string.Equals(_selectedDTLimit, LocalizedStrings.ForAlltime);
             if (_project == null)
             {
                 CurrentUserFullName = null;
@@ -500,7 +500,7 @@ namespace IssuesPresentation
                 {
                     if (SelectedClass != null)
                     {
-                        var issues = (ForAlltime) 
+                        var issues = (forAllTime) 
                                         ? _project.AllIssues(SelectedClass.Object)
                                         : _project.AllIssuesByDate(SelectedClass.Object, DateTime.Now.ToUniversalTime().AddDays(-90));
 
@@ -523,7 +523,7 @@ namespace IssuesPresentation
 
                                 foreach (var iVm in issueModels)
                                 {
-                                    if (!ForAlltime && iVm.DateCreated <= DateTime.Now.ToUniversalTime().AddDays(_dTLinmits.IndexOf(_selectedDTLimit) * -30))
+                                    if (!forAllTime && iVm.DateCreated <= DateTime.Now.ToUniversalTime().AddDays(_dTLinmits.IndexOf(_selectedDTLimit) * -30))
                                     { continue; }
                                     Issues.Add(iVm);
                                 }
@@ -708,12 +708,12 @@ namespace IssuesPresentation
 
         public bool IsLoading
         {
-            get { return _isloading; }
+            get { return _isLoading; }
             set
             {
-                if (_isloading == value) return;
-                _isloading = value;
-                if (_isloading)
+                if (_isLoading == value) return;
+                _isLoading = value;
+                if (_isLoading)
                 {
                     CircularProgressCtrl.Spinner.RepeatBehavior = RepeatBehavior.Forever;
                 }

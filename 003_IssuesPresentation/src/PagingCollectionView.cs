@@ -92,16 +92,16 @@ namespace IssuesPresentation
         }
         public void OnGridSorting(string propName, bool isAsc, bool skipRefresh = false)
         {
-            var pis = typeof(IssueViewModel).GetProperties();
-            var prop2get = pis.FirstOrDefault(p => p.Name == propName);
-            if (null == prop2get)
+            var properties = typeof(IssueViewModel).GetProperties();
+            var property = properties.FirstOrDefault(p => p.Name == propName);
+            if (null == property)
                 return;
 
             var orderedThenSorted = _innerList.ToList().AsEnumerable();
             if (propName != PropertySupport.ExtractPropertyName<IssueViewModel, DateTime>(i => i.DateCreated))
                 orderedThenSorted = _innerList.OrderBy(i =>i.DateCreated);
 
-            orderedThenSorted = orderedThenSorted.OrderBy(i => prop2get.GetValue(i));
+            orderedThenSorted = orderedThenSorted.OrderBy(i => property.GetValue(i));
 
             if(!isAsc)
                  orderedThenSorted = orderedThenSorted.Reverse();

@@ -28,7 +28,7 @@ namespace IssuesResolution
         /// <summary>The issue a command acts on: its parameter's, else the command's own</summary>
         private static Issue IssueOf(ObservableCommand command, object parameter)
         {
-            return ((parameter ?? command.Paramater) as IssueViewModel)?.Issue;
+            return ((parameter ?? command.Parameter) as IssueViewModel)?.Issue;
         }
 
         public void Ended(ObservableCommand command, object parameter)

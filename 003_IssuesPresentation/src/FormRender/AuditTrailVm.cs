@@ -123,21 +123,21 @@ namespace IssuesPresentation.FormRender
                                 String useNewValue = change.NewValue;
                                 String useAction = "";
                                 //Split property name for first part propname[idx] and if available second part the grid property
-                                var splited = useProp.Split(charSeparators, StringSplitOptions.RemoveEmptyEntries);
+                                var split = useProp.Split(charSeparators, StringSplitOptions.RemoveEmptyEntries);
                                 //check if it is part of grid property
-                                if (splited.Count() > 1)
+                                if (split.Count() > 1)
                                 {
                                     //property of the grid
-                                    useProp = _propNames[splited[0]] + "[" + (actualRowIndex.ContainsKey(splited[1]) ? actualRowIndex[splited[1]] : LocalizedStrings.AuditTrailVmRowDeleted) + "]";
+                                    useProp = _propNames[split[0]] + "[" + (actualRowIndex.ContainsKey(split[1]) ? actualRowIndex[split[1]] : LocalizedStrings.AuditTrailVmRowDeleted) + "]";
                                     // A grid property splits on the brackets, e.g. "Items[42]Qty"
                                     // gives Items, 42, Qty. The id becomes its row number or the
                                     // deleted marker, so the result reads "<name>[3]Qty". A third
                                     // part means one cell changed.
-                                    if (splited.Count() > 2)
+                                    if (split.Count() > 2)
                                     {
                                         //about cell in th grid
                                         useAction = LocalizedStrings.AuditTrailVmGridRowModified;
-                                        useProp += splited[2];
+                                        useProp += split[2];
                                     }
                                     else if (string.IsNullOrEmpty(change.NewValue))
                                     {
@@ -210,13 +210,13 @@ namespace IssuesPresentation.FormRender
 
                                 // The computed action travels in a wrapper record so the grid can
                                 // show it alongside the original record data.
-                                var cAtRec = new CustomActionAuditRecord(rec.Instance, useAction);
+                                var customRecord = new CustomActionAuditRecord(rec.Instance, useAction);
 
-                                var cAtChg = new PropertyChangeWrapper(useProp, useOldValue, useNewValue);
+                                var customChange = new PropertyChangeWrapper(useProp, useOldValue, useNewValue);
 
                                 // Inserting at index 0 shows the rows in the reverse of
                                 // Issue.AuditRecords order.
-                                AuditRecords.Insert(0, new AuditRecordVm(_issueVm.Issue.Instance, cAtRec, cAtChg));
+                                AuditRecords.Insert(0, new AuditRecordVm(_issueVm.Issue.Instance, customRecord, customChange));
                             }
                         }
                     }

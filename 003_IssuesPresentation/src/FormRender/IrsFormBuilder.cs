@@ -82,13 +82,13 @@ namespace IssuesPresentation.FormRender
                 }
             }
             //Pull list groups
-            var ListGroupPullTasks = new Dictionary<string, Task<IsrResponse>>();
+            var listGroupPullTasks = new Dictionary<string, Task<IsrResponse>>();
             foreach (XmlElement elem in definition.DefinitionXml.SelectNodes(".//ListItems"))
             {
                 if (elem.InnerText.StartsWith("@ListGroup"))
                 {
                     var listId = elem.InnerText.Split('|')[1];
-                    if (!ListGroupPullTasks.ContainsKey(listId)) ListGroupPullTasks.Add(listId, Task.Factory.StartNew(() => GetListGroups(_project, listId)));
+                    if (!listGroupPullTasks.ContainsKey(listId)) listGroupPullTasks.Add(listId, Task.Factory.StartNew(() => GetListGroups(_project, listId)));
                 }
             }
 
@@ -114,11 +114,11 @@ namespace IssuesPresentation.FormRender
             template = template.Replace("{cmdResultInProgressToken}", "'...'");
             //List groups
             {
-                Task.WaitAll(ListGroupPullTasks.Values.ToArray());
+                Task.WaitAll(listGroupPullTasks.Values.ToArray());
                 int i = 0;
                 string listGroupDefinition = "";
                 string listGroupDictionary = "{";
-                foreach (var pair in ListGroupPullTasks)
+                foreach (var pair in listGroupPullTasks)
                 {
                     if (i != 0) listGroupDictionary += ",";
                     listGroupDefinition += $"var group{i}={pair.Value.Result.ResponseString.Result};\n";
@@ -233,21 +233,21 @@ namespace IssuesPresentation.FormRender
             var ret = new List<Dictionary<string, object>>();
             foreach (var elem in dict.Values)
             {
-                var ddict = elem as Dictionary<string, object>;
-                if (ddict != null)
+                var elemDict = elem as Dictionary<string, object>;
+                if (elemDict != null)
                 {
-                    if (ddict.ContainsKey("Binding") && (ddict["Binding"] as string) == "Status" &&
-                        ddict.ContainsKey("Type") && (ddict["Type"] as string) == "SelectList")
+                    if (elemDict.ContainsKey("Binding") && (elemDict["Binding"] as string) == "Status" &&
+                        elemDict.ContainsKey("Type") && (elemDict["Type"] as string) == "SelectList")
                     {
-                        ret.Add(ddict);
+                        ret.Add(elemDict);
                     }
-                    else if (!ddict.ContainsKey("Binding") || (ddict["Binding"] as string) == "Status" ||
-                                                               string.IsNullOrEmpty(ddict["Binding"] as string))
+                    else if (!elemDict.ContainsKey("Binding") || (elemDict["Binding"] as string) == "Status" ||
+                                                               string.IsNullOrEmpty(elemDict["Binding"] as string))
                     {
                         object child;
-                        if (ddict.ContainsKey("Children")) child = ddict["Children"];
-                        else if (ddict.ContainsKey("Controls")) child = ddict["Controls"];
-                        else if (ddict.ContainsKey("Control")) child = ddict["Control"];
+                        if (elemDict.ContainsKey("Children")) child = elemDict["Children"];
+                        else if (elemDict.ContainsKey("Controls")) child = elemDict["Controls"];
+                        else if (elemDict.ContainsKey("Control")) child = elemDict["Control"];
                         else continue;
                         if (child is Dictionary<string, object>)
                             ret.AddRange(FindStatusLists(child as Dictionary<string, object>));

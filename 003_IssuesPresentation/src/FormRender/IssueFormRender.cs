@@ -24,18 +24,18 @@ namespace IssuesPresentation.FormRender
     /// </summary>
     public class WfStateListItem
     {
-        private IssueFormVm _ifvm;
+        private IssueFormVm _issueFormVm;
 
         /// <summary>
         /// Initialize WF state list item
         /// </summary>
-        /// <param name="ifvm"></param>
+        /// <param name="issueFormVm"></param>
         /// <param name="stTrans"></param>
-        public WfStateListItem(IssueFormVm ifvm, Transition stTrans)
+        public WfStateListItem(IssueFormVm issueFormVm, Transition stTrans)
         {
             // init transition button
-            WfTransitItemCmd = new ObservableCommand(WfTransitItemCmdCanExecute, WfTransitItemCmdExecute, ifvm, CommandIds.TransitIssueState);
-            _ifvm = ifvm;
+            WfTransitItemCmd = new ObservableCommand(WfTransitItemCmdCanExecute, WfTransitItemCmdExecute, issueFormVm, CommandIds.TransitIssueState);
+            _issueFormVm = issueFormVm;
             StTransition = stTrans;
             WfDisplayName = stTrans.SubmitDisplay;
             WfTooltip = String.Format(LocalizedStrings.IssueFormVm_TransitToState_0, stTrans.End[0]);
@@ -74,7 +74,7 @@ namespace IssuesPresentation.FormRender
         /// <param name="parameter"></param>
         public void WfTransitItemCmdExecute(object parameter)
         {
-            if (!_ifvm.WfTransitToState(StTransition))
+            if (!_issueFormVm.WfTransitToState(StTransition))
             {
                 IssuesProvider.IrsClient.MsgProvider.MsgBox(String.Format(LocalizedStrings.IssueFormVm_FailedTransitToState_0,
                     StTransition.End[0]), LocalizedStrings.Error, MessageBoxButton.OK, MessageBoxImage.Error);
@@ -96,7 +96,7 @@ namespace IssuesPresentation.FormRender
     /// </summary>
     public class LabeledControlVM : PropertyObservable
     {
-        private IssueViewModel _dataConext;
+        private IssueViewModel _dataContext;
         private string _displayLabel;
         private object _value;
 
@@ -112,12 +112,12 @@ namespace IssuesPresentation.FormRender
         /// <summary>
         /// Reference to the containing form issue view model
         /// </summary>
-        public IssueViewModel DataConext
+        public IssueViewModel DataContext
         {
-            get { return _dataConext; }
+            get { return _dataContext; }
             set
             {
-                _dataConext = value;
+                _dataContext = value;
                 RevertValueFromSource();
                 if (!String.IsNullOrEmpty(ListItemsRaw))
                 {
@@ -158,9 +158,9 @@ namespace IssuesPresentation.FormRender
             set
             {
                 _value = value;
-                if (DataConext != null)
+                if (DataContext != null)
                 {
-                    DataConext.HaveEditingChanges = true;
+                    DataContext.HaveEditingChanges = true;
                 }
                 OnPropertyChanged(PropertySupport.ExtractPropertyName(() => Value));
             }
@@ -172,8 +172,8 @@ namespace IssuesPresentation.FormRender
             {
                 return;
             }
-            _value = ValueBinding.GetValue(DataConext.Issue.Instance);
-            DataConext.HaveEditingChanges = false;
+            _value = ValueBinding.GetValue(DataContext.Issue.Instance);
+            DataContext.HaveEditingChanges = false;
             OnPropertyChanged(PropertySupport.ExtractPropertyName(() => Value));
         }
 
@@ -186,14 +186,14 @@ namespace IssuesPresentation.FormRender
             }
 
             // skip unchanged value
-            if (Equals(ValueBinding.GetValue(DataConext.Issue.Instance), Value))
+            if (Equals(ValueBinding.GetValue(DataContext.Issue.Instance), Value))
             {
                 return;
             }
 
-            DataConext.HaveEditingChanges = false;
-            DataConext.IsModified = true;
-            ValueBinding.SetValue(DataConext.Issue.Instance, Value);
+            DataContext.HaveEditingChanges = false;
+            DataContext.IsModified = true;
+            ValueBinding.SetValue(DataContext.Issue.Instance, Value);
         }
 
         public string ListItemsRaw { get; set; }
@@ -201,9 +201,9 @@ namespace IssuesPresentation.FormRender
         {
             get
             {
-                if (ListItemsRaw == "@userlist" && DataConext != null)
+                if (ListItemsRaw == "@userlist" && DataContext != null)
                 {
-                    return DataConext.Issue.Project.Users.Select(u => u.Name).ToList();
+                    return DataContext.Issue.Project.Users.Select(u => u.Name).ToList();
                 }
 
                 var valuesStr = ListItemsRaw.Trim('[', ']');
@@ -249,10 +249,10 @@ namespace IssuesPresentation.FormRender
         /// <summary>
         /// Ctor
         /// </summary>
-        /// <param name="classPropertName">Class-based name of property: e.g: "CivilIssue.DueDate" </param>
-        public PropertyBinding(string classPropertName)
+        /// <param name="classPropertyName">Class-based name of property: e.g: "CivilIssue.DueDate" </param>
+        public PropertyBinding(string classPropertyName)
         {
-            _classPropertyName = classPropertName;
+            _classPropertyName = classPropertyName;
             _propertyName = _classPropertyName.Substring(_classPropertyName.LastIndexOf('.') + 1);
         }
 
@@ -378,16 +378,16 @@ namespace IssuesPresentation.FormRender
         private void GroupBox_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
             var click = (Control)sender;
-            var attMd = click.DataContext as AttachmentViewModel;
-            if (attMd == null)
+            var attachmentVm = click.DataContext as AttachmentViewModel;
+            if (attachmentVm == null)
             {
                 return;
             }
-            if (attMd.ImageLoading)
+            if (attachmentVm.ImageLoading)
             {
                 return;
             }
-            if (attMd.Image == null)
+            if (attachmentVm.Image == null)
             {
                 return;
             }
@@ -395,7 +395,7 @@ namespace IssuesPresentation.FormRender
             try
             {
                 var imagePath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid() + ".png");
-                attMd.Image.ToFile(imagePath);
+                attachmentVm.Image.ToFile(imagePath);
                 if (File.Exists(imagePath))
                 {
                     Process.Start(imagePath);

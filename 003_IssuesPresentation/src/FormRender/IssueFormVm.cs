@@ -214,8 +214,8 @@ namespace IssuesPresentation.FormRender
             if (_wfDef == null)
                 return;
             _defaultTransition = null;
-            var N = _otherTransitions.Count;
-            for (int i = 0; i < N; i++)
+            var count = _otherTransitions.Count;
+            for (int i = 0; i < count; i++)
             {
                 _otherTransitions.RemoveAt(0);
             }
@@ -312,7 +312,7 @@ namespace IssuesPresentation.FormRender
                 UpdateStatusTransitions();
                 this._initEditors.ContinueWith(delegate
                 {
-                    PropertyEditors.ForEach(pe =>pe.DataConext = value);
+                    PropertyEditors.ForEach(pe =>pe.DataContext = value);
                     IssueViewModel.IssuesListViewModel.CurrentApp.Dispatcher.Invoke(() =>
                     {
                         _propertyWithValues.Clear();
@@ -341,11 +341,11 @@ namespace IssuesPresentation.FormRender
            if (_issueViewModel != null && _web != null)
            {
                var hasState = _wfDef != null && _wfDef.States.FirstOrDefault(s => s.Name.Equals(_issueViewModel.Status)) != null;
-               var selMdType =
+               var selectedClass =
                    _issueViewModel.IssuesListViewModel.SelectedClass == null
                        ? null
                        : _issueViewModel.IssuesListViewModel.SelectedClass.Object;
-               HtmlFormPath = _issueViewModel.IssuesListViewModel.FormBuilder.BuildFormPage(_formDef, _issueViewModel.Issue, selMdType, hasState).Replace('\\', '/');
+               HtmlFormPath = _issueViewModel.IssuesListViewModel.FormBuilder.BuildFormPage(_formDef, _issueViewModel.Issue, selectedClass, hasState).Replace('\\', '/');
                _web.Navigate(HtmlFormPath);
            }
        }
@@ -831,10 +831,10 @@ namespace IssuesPresentation.FormRender
             fileStream = null;
             if (imageData != null)
             {
-                var availableAttchName = GetAvailableAttachName(fileName);
-                if (!string.IsNullOrEmpty(availableAttchName))
+                var availableAttachName = GetAvailableAttachName(fileName);
+                if (!string.IsNullOrEmpty(availableAttachName))
                 {
-                    this.IssueViewModel.AddAttachment(availableAttchName, caption, imageData, binding);
+                    this.IssueViewModel.AddAttachment(availableAttachName, caption, imageData, binding);
                 }
                 else
                 {
@@ -922,10 +922,10 @@ namespace IssuesPresentation.FormRender
             var imgData = ImageEditor.EditImage(this.ImageProvider.GetImage());
             if (imgData != null)
             {
-                var availableAttchName = GetAvailableAttachName(this.ImageProvider.ImageName);
-                if (!string.IsNullOrEmpty(availableAttchName))
+                var availableAttachName = GetAvailableAttachName(this.ImageProvider.ImageName);
+                if (!string.IsNullOrEmpty(availableAttachName))
                 {
-                    this.IssueViewModel.AddAttachment(availableAttchName, String.Empty, imgData);
+                    this.IssueViewModel.AddAttachment(availableAttachName, String.Empty, imgData);
                 }
                 else
                 {

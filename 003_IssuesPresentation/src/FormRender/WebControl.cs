@@ -23,7 +23,7 @@ namespace IssuesPresentation.FormRender
     public class WebControlInterop
     {
         private WebCommandHandler _webHandler;
-        private ConcurrentDictionary<string, String> _CmdResults = new ConcurrentDictionary<string, string>();
+        private ConcurrentDictionary<string, String> _cmdResults = new ConcurrentDictionary<string, string>();
         public const string RequestResultInProgressToken = "...";
 
         public WebControlInterop(WebCommandHandler webHandler)
@@ -58,26 +58,26 @@ namespace IssuesPresentation.FormRender
                 return;
             var requestId = cmdData["requestId"];
             String previous;
-            if (_CmdResults.TryGetValue(requestId, out previous))
+            if (_cmdResults.TryGetValue(requestId, out previous))
             {
                 if (RequestResultInProgressToken == previous)
                     return;
-                _CmdResults.TryRemove(requestId, out _);
+                _cmdResults.TryRemove(requestId, out _);
             }
             if (cmdData.ContainsKey("async"))
             {
-                _CmdResults[requestId] = RequestResultInProgressToken;
+                _cmdResults[requestId] = RequestResultInProgressToken;
                 Task.Factory.StartNew(() =>
                 {
                     var result = _webHandler.ProcessCmdData(cmdData);
 
                     if (!string.IsNullOrEmpty(result))
                     {
-                        _CmdResults[requestId] = result;
+                        _cmdResults[requestId] = result;
                     }
                     else
                     {
-                        _CmdResults.TryRemove(requestId, out _);
+                        _cmdResults.TryRemove(requestId, out _);
                     }
                 });
             }
@@ -86,18 +86,18 @@ namespace IssuesPresentation.FormRender
                 var result = _webHandler.ProcessCmdData(cmdData);
                 if (!string.IsNullOrEmpty(result))
                 {
-                    _CmdResults[requestId] = result;
+                    _cmdResults[requestId] = result;
                 }
                 else
                 {
-                    _CmdResults.TryRemove(requestId, out _);
+                    _cmdResults.TryRemove(requestId, out _);
                 }
             }
         }
         public string GetCmdResult(string requestId)
         {
             String result;
-            return _CmdResults.TryGetValue(requestId, out result) ? result : null;
+            return _cmdResults.TryGetValue(requestId, out result) ? result : null;
         }
     }
 
@@ -114,7 +114,7 @@ namespace IssuesPresentation.FormRender
             public IssuesProvider.Instance changedInstance { get; set; }
         }
 
-        private const string instancePotocol = @"instance:///?i=";
+        private const string instanceProtocol = @"instance:///?i=";
         private const string gridRowAddProtocol = @"gridrowadd:///?d=";
         private const string gridRowDeleteProtocol = @"gridrowdelete:///?d=";
 
@@ -128,9 +128,9 @@ namespace IssuesPresentation.FormRender
         {
             bool result = false; 
             var urlLwc = urlData.ToLower();
-            if (urlLwc.StartsWith(instancePotocol))
+            if (urlLwc.StartsWith(instanceProtocol))
             {
-                string jsonInst = System.Net.WebUtility.UrlDecode(urlData).Substring(instancePotocol.Length);
+                string jsonInst = System.Net.WebUtility.UrlDecode(urlData).Substring(instanceProtocol.Length);
 
                 var serializer = new JavaScriptSerializer();
                 var inst = serializer.Deserialize<ChangesInfo>(jsonInst);

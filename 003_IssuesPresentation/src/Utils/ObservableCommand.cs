@@ -8,7 +8,7 @@ namespace IssuesPresentation.Utils
         readonly Predicate<Object> _canExecute;
         readonly Action<Object> _execute;
 
-        public Object Paramater;
+        public Object Parameter;
 
         private CommandIds _cmdId;
 
@@ -21,14 +21,14 @@ namespace IssuesPresentation.Utils
             _canExecute = canExecute;
             _execute = execute;
             _cmdId = cmdid;
-            Paramater = parameter;
+            Parameter = parameter;
         }
 
         public virtual void Execute(Object parameter)
         {
             if (parameter == null)
             {
-                parameter = Paramater;
+                parameter = Parameter;
             }
             if (Observer != null && !Observer.WillStart(this, parameter))
             {
@@ -45,7 +45,7 @@ namespace IssuesPresentation.Utils
         {
             if (parameter == null)
             {
-                parameter = Paramater;
+                parameter = Parameter;
             }
             if (Observer != null)
             {

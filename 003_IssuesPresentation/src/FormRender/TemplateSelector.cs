@@ -12,41 +12,41 @@ namespace IssuesPresentation.FormRender
     {
         public override DataTemplate SelectTemplate(object item, DependencyObject container)
         {
-            FrameworkElement elemnt = container as FrameworkElement;
-            LabeledControlVM piwm = item as LabeledControlVM;
-            if (elemnt == null || piwm == null)
+            FrameworkElement element = container as FrameworkElement;
+            LabeledControlVM controlVm = item as LabeledControlVM;
+            if (element == null || controlVm == null)
             {
                 return null;
             }
 
-            switch (piwm.Type)
+            switch (controlVm.Type)
             {
                 case "TextBox":
                 {
-                    if (piwm.ValueBinding != null)
+                    if (controlVm.ValueBinding != null)
                     {
-                        if (typeof (double) == piwm.ValueBinding.DataType)
+                        if (typeof (double) == controlVm.ValueBinding.DataType)
                         {
-                            return elemnt.FindResource("DoubleEditorTemplate") as DataTemplate;
+                            return element.FindResource("DoubleEditorTemplate") as DataTemplate;
                         }
-                        if (typeof (DateTime) == piwm.ValueBinding.DataType)
+                        if (typeof (DateTime) == controlVm.ValueBinding.DataType)
                         {
-                            return elemnt.FindResource("DateEditorTemplate") as DataTemplate;
+                            return element.FindResource("DateEditorTemplate") as DataTemplate;
                         }
-                        if (typeof (bool) == piwm.ValueBinding.DataType)
+                        if (typeof (bool) == controlVm.ValueBinding.DataType)
                         {
-                            return elemnt.FindResource("CheckBoxEditorTemplate") as DataTemplate;
+                            return element.FindResource("CheckBoxEditorTemplate") as DataTemplate;
                         }
                     }
-                    return elemnt.FindResource("TextEditorTemplate") as DataTemplate;
+                    return element.FindResource("TextEditorTemplate") as DataTemplate;
                 }
                 case "Checkbox":
                 {
-                    return elemnt.FindResource("CheckBoxEditorTemplate") as DataTemplate;
+                    return element.FindResource("CheckBoxEditorTemplate") as DataTemplate;
                 }
                 case "SelectList":
                 {
-                    return elemnt.FindResource("ItemListTemplate") as DataTemplate;
+                    return element.FindResource("ItemListTemplate") as DataTemplate;
                 }
             }
 
