@@ -40,7 +40,7 @@ namespace IssuesPresentation
 
         private Application _app;
         public const int IssuesOnPage = 20;
-        private List<string> _dTLinmits;
+        private List<string> _dTLimits;
         private string _selectedDTLimit;
         #endregion
 
@@ -523,7 +523,7 @@ namespace IssuesPresentation
 
                                 foreach (var iVm in issueModels)
                                 {
-                                    if (!forAllTime && iVm.DateCreated <= DateTime.Now.ToUniversalTime().AddDays(_dTLinmits.IndexOf(_selectedDTLimit) * -30))
+                                    if (!forAllTime && iVm.DateCreated <= DateTime.Now.ToUniversalTime().AddDays(_dTLimits.IndexOf(_selectedDTLimit) * -30))
                                     { continue; }
                                     Issues.Add(iVm);
                                 }
@@ -594,19 +594,19 @@ namespace IssuesPresentation
 
         #region List-related public methods
 
-        public List<string> DTLinmits
+        public List<string> DTLimits
         {
             get
             {
-                if (_dTLinmits == null)
+                if (_dTLimits == null)
                 {
-                    _dTLinmits = new List<string>();
-                    _dTLinmits.Add(LocalizedStrings.ForAlltime);
-                    _dTLinmits.Add(string.Format(LocalizedStrings.IssueList_ForLast_days, "30"));
-                    _dTLinmits.Add(string.Format(LocalizedStrings.IssueList_ForLast_days, "60"));
-                    _dTLinmits.Add(string.Format(LocalizedStrings.IssueList_ForLast_days, "90"));
+                    _dTLimits = new List<string>();
+                    _dTLimits.Add(LocalizedStrings.ForAlltime);
+                    _dTLimits.Add(string.Format(LocalizedStrings.IssueList_ForLast_days, "30"));
+                    _dTLimits.Add(string.Format(LocalizedStrings.IssueList_ForLast_days, "60"));
+                    _dTLimits.Add(string.Format(LocalizedStrings.IssueList_ForLast_days, "90"));
                 }
-                return _dTLinmits;
+                return _dTLimits;
             }
         }
 
