@@ -42,10 +42,9 @@ namespace IssuesProvider
 		public List<T> GetQueryResults<T>( string resultPropertyName) 
             where T: class
             {
-			    string XBRProp = Instances.First ().properties [resultPropertyName].ToString ();
+			    string resultJson = Instances.First ().properties [resultPropertyName].ToString ();
 			    JavaScriptSerializer deser = new JavaScriptSerializer ();
-			    var props = deser.Deserialize<List<T>> (XBRProp);
-                return props;
+			    return deser.Deserialize<List<T>> (resultJson);
             }
 
     /// <summary>Get the changed instance described in the response.</summary>
@@ -90,8 +89,7 @@ namespace IssuesProvider
             get
 			{
 				JavaScriptSerializer deser = new JavaScriptSerializer ();
-				var error = deser.Deserialize<ResponseError> (ResponseString.Result);
-				return error;
+				return deser.Deserialize<ResponseError> (ResponseString.Result);
 			}
 		}
 
@@ -356,13 +354,13 @@ namespace IssuesProvider
         /// Creates an attachment.
         /// </summary>
         /// <param name="issue">IRS Issue</param>
-        /// <param name="attacment">Attachment file.</param>
+        /// <param name="attachment">Attachment file.</param>
         /// <returns>IsrResponse.</returns>
-        public static IsrResponse CreateAttachment (Issue issue, Attachment attacment)
+        public static IsrResponse CreateAttachment (Issue issue, Attachment attachment)
         {
             using (new ScopesLogger ())
             {
-                return ProviderUtils.SendRequestWithString(string.Format(FORMS_REPOSITORY, issue.Project.ID), "POST", "/DynamicSchema/Attachment", attacment.AsJson(), null, false, false);
+                return ProviderUtils.SendRequestWithString(string.Format(FORMS_REPOSITORY, issue.Project.ID), "POST", "/DynamicSchema/Attachment", attachment.AsJson(), null, false, false);
             }
         }
 

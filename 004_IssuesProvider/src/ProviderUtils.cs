@@ -248,14 +248,14 @@ namespace IssuesProvider
             };
 
 
-            using (var Stream = response.GetResponseStream())
+            using (var responseStream = response.GetResponseStream())
             {
 
                 if (isBytes)
                 {
                     try
                     {
-                        using (var mstream = GetStreamCopy(Stream))
+                        using (var mstream = GetStreamCopy(responseStream))
                         {
                             mstream.Seek(0, SeekOrigin.Begin);
 
@@ -288,7 +288,7 @@ namespace IssuesProvider
                 {
                     try
                     {
-                        using (var reader = new StreamReader(Stream))
+                        using (var reader = new StreamReader(responseStream))
                         {
                             result.ResponseString = Task.FromResult<string>(reader.ReadToEnd());
                         }

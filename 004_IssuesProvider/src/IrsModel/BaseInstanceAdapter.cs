@@ -57,7 +57,7 @@ namespace IssuesProvider.IrsModel
 
     }
 
-    public static class InstanceExtenstions
+    public static class InstanceExtensions
     {
         public static string AsJson(this IEnumerable<Instance> instances)
         {
