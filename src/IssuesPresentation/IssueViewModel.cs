@@ -38,10 +38,10 @@ namespace IssuesPresentation
         private IEnumerable<Comment> _allComments;
 
 
-        public IssueViewModel(Issue issue, IssuesListViewModel ilvm)
+        public IssueViewModel(Issue issue, IssuesListViewModel issuesListVm)
         {
             _issue = issue;
-            _issuesListVm = ilvm;
+            _issuesListVm = issuesListVm;
 
             _formDefinition = Task.Factory.StartNew(() => _issue.FormDefinition);
             _workflowDefinition = Task.Factory.StartNew(() => _issue.WorkflowDefinition);

@@ -51,13 +51,12 @@ namespace IssuesPresentation.FormRender
                 }
                 else
                 {
-                    var o = GridInstances.FirstOrDefault(i => i.instanceId == value.instanceId);
-                    if (o != null)
+                    var gridInstance = GridInstances.FirstOrDefault(i => i.instanceId == value.instanceId);
+                    if (gridInstance != null)
                     {
-                        var gi = GridInstances[GridInstances.IndexOf(o)];
                         foreach (KeyValuePair<string, object> pv in value.properties)
                         {
-                            gi.properties[pv.Key] = pv.Value;
+                            gridInstance.properties[pv.Key] = pv.Value;
                         }
                     }
                 }
@@ -258,9 +257,9 @@ namespace IssuesPresentation.FormRender
             }
             _defaultTransition = wfTransitionsList[0];
             wfTransitionsList.Remove(_defaultTransition);
-            foreach (var t1 in wfTransitionsList)
+            foreach (var transition in wfTransitionsList)
             {
-                _otherTransitions.Add(new WfStateListItem(this, t1));
+                _otherTransitions.Add(new WfStateListItem(this, transition));
             }
             OnPropertyChanged(ExtractPropertyName(() => DefaultTransition));
             OnPropertyChanged(ExtractPropertyName(() => DefaultTransitionTooltip));
