@@ -76,10 +76,10 @@ namespace IssuesProvider.IrsModel
                 if (_definitionXml == null)
                 {
                     var definitionString = DefinitionString;
-                    var stringReader = System.Xml.Linq.XDocument.Load(System.Runtime.Serialization.Json.JsonReaderWriterFactory
+                    var definitionDocument = System.Xml.Linq.XDocument.Load(System.Runtime.Serialization.Json.JsonReaderWriterFactory
                          .CreateJsonReader(System.Text.Encoding.UTF8.GetBytes(definitionString),
                             new System.Xml.XmlDictionaryReaderQuotas()));
-                    _definitionXml = stringReader.ToXmlDocument();
+                    _definitionXml = definitionDocument.ToXmlDocument();
                 }
                 return _definitionXml;
             }

@@ -17,9 +17,9 @@ namespace IssuesProvider.IrsModel
         {
             get
             {
-                object clssObj;
-                _instance.properties.TryGetValue("Classification", out clssObj);
-                string retVal = clssObj as string;
+                object classificationObj;
+                _instance.properties.TryGetValue("Classification", out classificationObj);
+                string retVal = classificationObj as string;
                 if (retVal != null)
                 {
                     return retVal;
